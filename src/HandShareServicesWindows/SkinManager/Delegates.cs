@@ -1,0 +1,4 @@
+namespace SkinManager
+{
+	public delegate void DownloadUpdateHandler(Download dl);
+}

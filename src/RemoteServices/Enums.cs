@@ -1,0 +1,260 @@
+namespace Remote
+{
+	public enum MajorMessageType : int
+	{
+		Unknown=0,
+		GoodResponse=1,
+		ErrorResponse=2,
+		GetHandheldList=3,
+		HandheldListResponse=4,
+		AttachToHandheld=5,
+		DetachFromHandheld=6,
+		ImageFromHandheld=7,
+		CommandToHandheld=8,
+		HandheldIdentification=9,
+		GetServerProtocolVersion=10,
+		KeepAliveFromHandheld=11,
+		HandheldFlushResponse=12,
+		DebugFromHandheld=13,
+		FileTransferRead=14,
+		FileTransferData=15,
+		FileTransferControl=16,
+		ClientLogin=17,
+		ClientIdentification=18,
+		HandheldConnected=19,
+		HandheldDisconnected=20,
+		RegisterForHandheldNotifications=21,
+		UnregisterForHandheldNotifications=22,
+		FeaturesSupported=23
+	};
+
+	public enum MinorMessageType : int
+	{
+		None=0,
+		ScreenTap=84,
+		PenDown=97,
+		PenUp=98,
+		Key=122,
+		VKey=86,
+		Update=85,
+		KeyList=75,
+		Reset=82,
+		NavigationKey=78,
+		DBList=68,
+		Unlock=87,
+		HSInfo=76,
+		DeviceInfo=73,
+		Disconnect=90,
+		DBAttr=101,
+		DeleteDB=119,
+		Display=77,
+		HotSync=104,
+		DBPresent=70,
+		FTStart=67,
+		Compression=121,
+		Flush=102,
+		Clipboard=99,
+		Pause=80,
+		Continue=81
+	};	
+	
+	public enum ElementType : int
+	{
+		UNDEFINED=-2,
+		CUSTOM=-1,
+		Touchscreen,
+		LCD,
+		PowerButton,
+		UpButton,
+		DownButton,
+		App1Button,
+		App2Button,
+		App3Button,
+		App4Button,
+		CradleButton,
+		Antenna,
+		BrightnessButton,
+		ContrastButton,
+		TriggerLeft,
+		TriggerCenter,
+		TriggerRight,
+		UpButtonLeft,
+		UpButtonRight,
+		DownButtonLeft,
+		DownButtonRight,
+		LED,
+		ZeroButton,
+		OneButton,
+		TwoButton,
+		ThreeButton,
+		FourButton,
+		FiveButton,
+		SixButton,
+		SevenButton,
+		EightButton,
+		NineButton,
+		StarButton,
+		HashButton,
+		AButton,
+		BButton,
+		CButton,
+		DButton,
+		EButton,
+		FButton,
+		GButton,
+		HButton,
+		IButton,
+		JButton,
+		KButton,
+		LButton,
+		MButton,
+		NButton,
+		OButton,
+		PButton,
+		QButton,
+		RButton,
+		SButton,
+		TButton,
+		UButton,
+		VButton,
+		WButton,
+		XButton,
+		YButton,
+		ZButton,
+		CalculatorButton,
+		FindButton,
+		MenuButton,
+		SelectButton,
+		TabButton,
+		PeriodButton,
+		CapsButton,
+		HomeButton,
+		SpaceButton,
+		ReturnButton,
+		BackspaceButton,
+		LeftButton,
+		RightButton,
+		AltButton,
+		ShiftButton,
+		FunctionButton,
+		KeyboardButton,
+		NumpadButton,
+		CommandButton,
+		JogDialUp,
+		JogDialDown,
+		JogDialPush,
+		JogDialBack,
+		JogDialLeft,
+		JogDialRight,
+		COUNT=JogDialRight+1
+	};
+
+	public enum FunctionType : int
+	{
+		UNDEFINED=-1,
+		Zero=0,
+		One,
+		Two,
+		Three,
+		Four,
+		Five,
+		Six,
+		Seven,
+		Eight,
+		Nine,
+		Divide,
+		Plus,
+		Minus,
+		Question,
+		Exclamation,
+		AtSign,
+		PoundSign,
+		DollarSign,
+		Ampersand,
+		Asterisk,
+		LeftParen,
+		RightParen,
+		Quotation,
+		Apostrophe,
+		Comma,
+		Colon,
+		Underscore,
+		Brightness,
+		Contrast,
+		Find,
+		Symbol,
+		Menu,
+		Shortcut,
+		Command,
+		COUNT
+	};
+
+	public enum JogType : int
+	{
+		None=-1,
+		Up=0,
+		Down,
+		PushRepeat,
+		PushedUp,
+		PushedDown,
+		Push,
+		Release,
+		Back,
+		Left,
+		Right
+	};
+
+	public enum DirectionModifier
+	{
+		Default=0,
+		Navigation=1,
+		Selection=2		
+	};
+
+	public enum DirectionType
+	{
+		Up=0,
+		Down,
+		Left,
+		Right,
+		Center
+	}
+
+	public enum OrientationType
+	{
+		North=0,
+		East=1,
+		South=2,
+		West=3,
+		COUNT
+	}
+
+	public enum ConnectionMode
+	{
+		USB=0,
+		TCP=1,
+		COM=2
+	}
+
+	public enum BorderMode
+	{
+		Standard=0,
+		None=1,
+		Skin=2
+	}
+
+	public enum ImageLayout
+	{
+		Standard=0,
+		Tile=1,
+		Center=2,
+		FullScreen=3
+	}
+
+	public enum BackgroundState
+	{
+		Color=0,
+		Image=2,
+		URL=5
+	}
+}
