@@ -119,9 +119,9 @@ namespace Remote
                         comPortName + ":\n" + ex);
                     throw ex;
                 }
-                serial.ReceivedEvent += new SerialEventHandler(serial_ReceivedEvent);
-                serial.PinChangedEvent += new SerialEventHandler(serial_PinChangedEvent);
-                serial.ErrorEvent += new SerialEventHandler(serial_ErrorEvent);
+                serial.DataReceived += new SerialDataReceivedEventHandler(serial_ReceivedEvent);
+                serial.PinChanged += new SerialPinChangedEventHandler(serial_PinChangedEvent);
+                serial.ErrorReceived += new SerialErrorReceivedEventHandler(serial_ErrorEvent);
                 if (readTimeout > 0)
                 {
                     try
@@ -327,7 +327,7 @@ namespace Remote
                 {
                     return;
                 }
-                int len = serial.InBufferBytes;
+                int len = serial.BytesToRead;
                 lock (inBuf)
                 {
                     while (connected && inBuf.Length - inCount < len)
@@ -344,7 +344,7 @@ namespace Remote
                     {
                         return;
                     }
-                    len = Math.Min(serial.InBufferBytes, inBuf.Length - inCount);
+                    len = Math.Min(serial.BytesToRead, inBuf.Length - inCount);
                     readData(inBuf, inCount, len);
                     inCount += len;
                     Monitor.Pulse(inBuf);
@@ -364,12 +364,12 @@ namespace Remote
                     Thread.CurrentThread.Name + "): " + s);
         }
 
-        static private void serial_ReceivedEvent(object source, SerialEventArgs e)
+        static private void serial_ReceivedEvent(object source, SerialDataReceivedEventArgs e)
         {
             processSerialData();
         }
 
-        static private void serial_PinChangedEvent(object source, SerialEventArgs e)
+        static private void serial_PinChangedEvent(object source, SerialPinChangedEventArgs e)
         {
             bool holding;
             lock (_lock)
@@ -390,7 +390,7 @@ namespace Remote
             }
         }
 
-        static private void serial_ErrorEvent(object source, SerialEventArgs e)
+        static private void serial_ErrorEvent(object source, SerialErrorReceivedEventArgs e)
         {
             dbg("Serial Error");
         }

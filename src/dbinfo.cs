@@ -11,7 +11,7 @@ namespace Remote
 	/// </summary>
 	public class DeviceInfo : System.Windows.Forms.Form
 	{
-		private System.Windows.Forms.TextBox txt;
+		protected System.Windows.Forms.TextBox txt;
 		private System.Windows.Forms.Button btnDone;
 
 		public DeviceInfo()

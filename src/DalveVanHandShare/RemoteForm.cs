@@ -723,7 +723,7 @@ namespace Remote
 		{
 			CommandToHandheldPacket ctrlPacket = null;
 
-			if (mod == DirectionModifier.None)
+			if (mod == DirectionModifier.Default)
 			{
 				switch (dir)
 				{
@@ -762,7 +762,7 @@ namespace Remote
 				}
 			}
 
-			ctrlPacket = new CommandToHandheldPacket(MinorMessageType.Direction, new byte[] { (byte) c });
+			ctrlPacket = new CommandToHandheldPacket(MinorMessageType.NavigationKey, new byte[] { (byte) c });
 			sendAndWait(ctrlPacket);
 		}
 

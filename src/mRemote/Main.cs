@@ -671,7 +671,7 @@ namespace Remote
             IniFile.WriteValue(INI_PATH, "network", "compression", Convert.ToString(compression));
             if (curForm != null && isConnected())
             {
-                curForm.sendAndWait(new CommandToHandheldPacket(MinorMessageType.COMPRESS_SET,
+                curForm.sendAndWait(new CommandToHandheldPacket(MinorMessageType.Compression,
                     new byte[]{ comp }));
             }
         }
@@ -696,7 +696,6 @@ namespace Remote
         {
             fileTransfer.Invoke(new RemoteMain.FormDelegate(fileTransfer.transferComplete));
         }
-        [System.Diagnostics.Conditional("ENTERPRISE")]
         public static void transferError(byte errCode, string message, out bool handled)
         {
             if (!fileTransfer.Visible)
@@ -712,6 +711,74 @@ namespace Remote
             else
             {
                 fileTransfer.Invoke(new FileTransfer.TransferErrorDelegate(fileTransfer.transferError), message);
+            }
+        }
+
+        public static void showStats()
+        {
+            if ((stats == null) || stats.IsDisposed)
+            {
+                stats = new Stats();
+            }
+            stats.Show();
+            stats.BringToFront();
+        }
+
+        private static void setPresentationMode(bool on)
+        {
+            if (curForm.InvokeRequired)
+            {
+                curForm.Invoke(new RemoteForm.visibleDelegate(setPresentationMode), on);
+                return;
+            }
+            presentationMode = on;
+            RemoteForm oldForm = curForm;
+            if (!on)
+            {
+                backdrop.setScreen(null);
+                backdrop.Hide();
+            }
+            curForm = pickForm(curW, curH);
+            if ((oldForm != curForm) && oldForm.Visible)
+            {
+                oldForm.RemoteVisible(false);
+            }
+            if (on)
+            {
+                backdrop.setScreen(curForm);
+            }
+            else
+            {
+                curForm.RemoteVisible(true);
+            }
+            if (isConnected())
+            {
+                if (bitmap != null)
+                {
+                    curForm.loadBitmap(curH, curW, bitmap, false);
+                }
+                else
+                {
+                    curForm.sendUpdate();
+                }
+            }
+        }
+
+        public static void exit()
+        {
+            if (exiting)
+            {
+                return;
+            }
+            exiting = true;
+            network.stop();
+            if (curForm != null && curForm.InvokeRequired)
+            {
+                curForm.BeginInvoke(new FormDelegate(Application.Exit));
+            }
+            else
+            {
+                Application.Exit();
             }
         }
 

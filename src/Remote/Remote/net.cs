@@ -431,6 +431,43 @@ namespace Remote
 			}	
 			return(of);
 		}
+		private int Decomp1Bit(byte[] b,byte[] x,int off,int msgLen) {
+			return DecompPacked(b,x,off,msgLen);
+		}
+		private int Decomp2Bit(byte[] b,byte[] x,int off,int msgLen) {
+			return DecompPacked(b,x,off,msgLen);
+		}
+		private int Decomp4Bit(byte[] b,byte[] x,int off,int msgLen) {
+			return DecompPacked(b,x,off,msgLen);
+		}
+		// run-length decoding of packed 1, 2 or 4 bit pixels; skipped bytes keep the previous frame
+		private int DecompPacked(byte[] b,byte[] x,int off,int msgLen) {
+			int of;
+			byte k;
+
+			int datastart=(int)makeint32L(b,off+10);
+			Array.Copy(b,off,x,0,datastart);
+			of=datastart;
+			off+=datastart;
+			for (;off<msgLen;off++) {
+				k=b[off];
+				if (k==0) {
+					off++;
+					k=b[off++];
+					if (k==0) {
+						k=b[off++];
+						Array.Copy(b,off,x,of,k);
+						of+=k;
+						off+=k-1;
+					}
+					else {
+						for (int ii=0;ii<k;ii++) x[of++]=b[off];
+					}
+				}
+				else of+=k;
+			}
+			return(of);
+		}
 		private int Decomp16Bit(byte[] b,byte[] x,int off,int msgLen) {
 			int of,datastart;
 			byte r, g, bl, t;

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.ComponentModel;
 using Microsoft.Win32;
-using IO;
 
 namespace Remote
 {
@@ -578,6 +577,15 @@ namespace Remote
       n = r.Width;
       r.Width = r.Height;
       r.Height = n;
+    }
+
+    private void SkinForm_MouseDown(object sender, MouseEventArgs e)
+    {
+      if (e.Button == MouseButtons.Left && !DrawMode)
+      {
+        dragging = true;
+        dragStart = new Point(e.X, e.Y);
+      }
     }
 
     private void SkinForm_MouseUp(object sender, MouseEventArgs e)
