@@ -485,6 +485,7 @@ namespace Remote
       disconnectItem = new MenuItem("Disconnect", new EventHandler(disconnectItem_Click));
       menu = new ContextMenu();
       menu.MenuItems.Add(presModeOnItem);
+      menu.MenuItems.Add(messageItem);
       menu.MenuItems.Add(new MenuItem("-"));
       menu.MenuItems.Add(copyItem);
       menu.MenuItems.Add(pasteItem);
