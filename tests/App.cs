@@ -1,0 +1,185 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Remote;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// HandShare started as Main starts it, once for the run, in a working folder of its own
+/// with HandShare.ini [network] mode=1 on a free port; helpers to reach its forms.
+/// </summary>
+public class App
+{
+	public static string Dir;
+	public static int Port, UsbPort;
+	static bool started;
+
+	public App()
+	{
+		lock (typeof(App))
+		{
+			if (started)
+				return;
+			started = true;
+			string bin = AppDomain.CurrentDomain.BaseDirectory;
+			Dir = Path.Combine(Path.GetTempPath(), "handshare-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(Dir, "Skins"));
+			foreach (string f in new string[] { "Form.ico", "Logo.bmp" })
+				File.Copy(Path.Combine(bin, f), Path.Combine(Dir, f));
+			foreach (string f in Directory.GetFiles(Path.Combine(bin, "Skins")))
+				File.Copy(f, Path.Combine(Dir, "Skins", Path.GetFileName(f)));
+			Port = FreePort();
+			UsbPort = FreePort();
+			Environment.SetEnvironmentVariable("HANDSHARE_USB_PORT", UsbPort.ToString());
+			File.WriteAllText(Path.Combine(Dir, "HandShare.ini"),
+				"[network]\nmode=1\nport=" + Port + "\n[skins]\ndownload=TnT5,\n");
+			Environment.CurrentDirectory = Dir;
+			Thread t = new Thread(delegate ()
+			{
+				typeof(RemoteMain).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+			});
+			t.SetApartmentState(ApartmentState.STA);
+			t.IsBackground = true;
+			t.Start();
+			WaitListening(Port);
+		}
+	}
+
+	public static int FreePort()
+	{
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint) l.LocalEndpoint).Port;
+		l.Stop();
+		return port;
+	}
+
+	public static void WaitListening(int port)
+	{
+		string local = ":" + port.ToString("X4") + " 00000000:0000 0A ";	// state 0A: listening
+		Until(delegate () { return File.ReadAllText("/proc/net/tcp").Contains(local); }, "listening on " + port);
+	}
+
+	/// <summary>Waits at most 15 seconds for the condition</summary>
+	public static void Until(Func<bool> condition, string what)
+	{
+		DateTime end = DateTime.Now.AddSeconds(15);
+		while (!condition())
+		{
+			if (DateTime.Now > end)
+				throw new TimeoutException("waited for " + what);
+			Thread.Sleep(50);
+		}
+	}
+
+	public static T Get<T>(string field)
+	{
+		return (T) typeof(RemoteMain).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+	}
+
+	public static T Get<T>(object o, string field)
+	{
+		Type t = o.GetType();
+		FieldInfo f = null;
+		for (; f == null && t != null; t = t.BaseType)
+			f = t.GetField(field, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+		return (T) f.GetValue(o);
+	}
+
+	public static RemoteForm Form
+	{
+		get { return Get<RemoteForm>("curForm"); }
+	}
+
+	/// <summary>Runs the action on the forms' thread</summary>
+	public static void UI(Action a)
+	{
+		Get<SkinForm>("skinForm").Invoke(a);
+	}
+
+	/// <summary>Starts the action on the forms' thread (for modal dialogs)</summary>
+	public static void BeginUI(Action a)
+	{
+		Get<SkinForm>("skinForm").BeginInvoke(a);
+	}
+
+	/// <summary>Waits for an open window with the title</summary>
+	public static Form Window(string title)
+	{
+		Form found = null;
+		Until(delegate ()
+		{
+			foreach (Form f in Application.OpenForms)
+				if (f.Visible && f.Text == title) found = f;
+			return found != null;
+		}, "window '" + title + "'");
+		return found;
+	}
+
+	/// <summary>Waits for a message box with the title, closes it and gives its text</summary>
+	public static string CloseMessage(string title)
+	{
+		Form f = Window(title);
+		string text = Get<string>(f, "msgbox_text");
+		Close(f);
+		return text;
+	}
+
+	public static void Close(Form f)
+	{
+		f.Invoke(new MethodInvoker(f.Close));
+	}
+
+	public static void Click(Form f, string button)
+	{
+		f.Invoke(new MethodInvoker(Get<Button>(f, button).PerformClick));
+	}
+
+	/// <summary>Connects a handheld over TCP (or USB), past the trial dialog and the features</summary>
+	public static TestHandheld Connect(byte osMajor, byte osMinor, string device, int port, bool usb)
+	{
+		TestHandheld h = new TestHandheld(port, usb);
+		h.Identify(3, osMajor, osMinor, device);
+		Close(Window("DalveVan HandShare - Trial"));
+		h.Send(TestHandheld.FEATURES, new byte[] { 1, 1, 0, 0, 0, 0, 0 });
+		h.Expect(TestHandheld.CONTINUE);
+		Until(RemoteMain.isConnected, "connected");
+		return h;
+	}
+
+	public static TestHandheld Connect()
+	{
+		return Connect(5, 0, "TnT5", Port, false);
+	}
+
+	/// <summary>Closes the handheld's side and waits until HandShare listens again</summary>
+	public static void Disconnect(TestHandheld h)
+	{
+		h.Dispose();
+		Until(delegate () { return !RemoteMain.isConnected() && Get<Bitmap>("bitmap") == null; }, "disconnected");
+		WaitListening(net.mode == ConnectionMode.USB ? UsbPort : Port);
+	}
+
+	/// <summary>Sends a screen and waits until HandShare has taken it in</summary>
+	public static Bitmap Screen(TestHandheld h, byte[] screen)
+	{
+		int count = Get<int>(Get<Stats>("stats"), "count");
+		h.Send(TestHandheld.IMAGE, screen);
+		Until(delegate () { return Get<int>(Get<Stats>("stats"), "count") > count; }, "screen");
+		Bitmap copy = null;
+		UI(delegate () { copy = new Bitmap(Get<Bitmap>("bitmap")); });
+		return copy;
+	}
+}
+
+[CollectionDefinition("App")]
+public class AppCollection : ICollectionFixture<App>
+{
+}
