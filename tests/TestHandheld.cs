@@ -113,3 +113,101 @@ public class TestHandheld : IDisposable
 		socket.Close();
 	}
 }
+
+/// <summary>Screens as the handheld sends them: a 26-byte little-endian header, colour table, pixel data</summary>
+public class TestScreen
+{
+	/// <summary>Colours of the table entries 0-3, and the 16-bit values that decode to them</summary>
+	public static readonly System.Drawing.Color[] Colors = {
+		System.Drawing.Color.FromArgb(255, 0, 0), System.Drawing.Color.FromArgb(0, 252, 0),
+		System.Drawing.Color.FromArgb(0, 0, 255), System.Drawing.Color.FromArgb(0, 0, 0) };
+	static readonly int[] Rgb565 = { 0xF800, 0x07E0, 0x001F, 0x0000 };
+
+	/// <summary>The packed pixel units, rows top to bottom, high bits first</summary>
+	public static byte[] Units(int w, int h, int depth, Func<int, int, int> index)
+	{
+		byte[] u = new byte[depth == 16 ? 2 * w * h : w * h * depth / 8];
+		for (int i = 0; i < w * h; i++)
+		{
+			int c = index(i % w, i / w);
+			if (depth == 16)
+			{
+				u[2 * i] = (byte) Rgb565[c];
+				u[2 * i + 1] = (byte) (Rgb565[c] >> 8);
+			}
+			else
+				u[i * depth / 8] |= (byte) (c << (8 - depth - (i * depth) % 8));
+		}
+		return u;
+	}
+
+	/// <summary>Run-length code of the units: 0,k,v for runs, 0,0,n for literals, k for k skipped units</summary>
+	public static byte[] Encode(byte[] units, int unit, int skip)
+	{
+		MemoryStream o = new MemoryStream();
+		int n = units.Length / unit;
+		for (int i = 0; i < skip; i += 255)
+			o.WriteByte((byte) Math.Min(255, skip - i));
+		for (int i = skip; i < n; )
+		{
+			int run = 1;
+			while (i + run < n && run < 255 && Same(units, i + run, i, unit)) run++;
+			o.WriteByte(0);
+			if (run > 1)
+			{
+				o.WriteByte((byte) run);
+				o.Write(units, i * unit, unit);
+			}
+			else
+			{
+				while (i + run < n && run < 255 && !Same(units, i + run, i + run - 1, unit)) run++;
+				o.WriteByte(0);
+				o.WriteByte((byte) run);
+				o.Write(units, i * unit, run * unit);
+			}
+			i += run;
+		}
+		return o.ToArray();
+	}
+
+	static bool Same(byte[] u, int a, int b, int unit)
+	{
+		for (int k = 0; k < unit; k++)
+			if (u[a * unit + k] != u[b * unit + k]) return false;
+		return true;
+	}
+
+	public static byte[] Make(int w, int h, int depth, bool compressed, byte[] pixels)
+	{
+		int table = depth < 16 ? 3 << depth : 0;
+		byte[] s = new byte[26 + table + pixels.Length];
+		s[0] = (byte) 'B';
+		s[1] = (byte) (compressed ? 'C' : 'M');
+		Le(s, 2, s.Length);
+		Le(s, 10, 26 + table);
+		Le(s, 14, 12);
+		Le(s, 18, w);
+		Le(s, 20, h);
+		Le(s, 22, 1);
+		Le(s, 24, depth);
+		for (int i = 0; i < 4 && i < table / 3; i++)
+		{
+			s[26 + 3 * i] = Colors[i].B;
+			s[27 + 3 * i] = Colors[i].G;
+			s[28 + 3 * i] = Colors[i].R;
+		}
+		Array.Copy(pixels, 0, s, 26 + table, pixels.Length);
+		return s;
+	}
+
+	static void Le(byte[] b, int off, int v)
+	{
+		b[off] = (byte) v;
+		b[off + 1] = (byte) (v >> 8);
+		if (off == 2 || off == 10 || off == 14)
+		{
+			b[off + 2] = (byte) (v >> 16);
+			b[off + 3] = (byte) (v >> 24);
+		}
+	}
+}
