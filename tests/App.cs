@@ -20,6 +20,7 @@ public class App
 	public static string Dir;
 	public static int Port, UsbPort;
 	static bool started;
+	static TestHandheld open;
 
 	public App()
 	{
@@ -142,11 +143,53 @@ public class App
 		f.Invoke(new MethodInvoker(Get<Button>(f, button).PerformClick));
 	}
 
-	/// <summary>Connects a handheld over TCP (or USB), past the trial dialog and the features</summary>
-	public static TestHandheld Connect(byte osMajor, byte osMinor, string device, int port, bool usb)
+	/// <summary>Calls a method of the form, public or not, on the forms' thread</summary>
+	public static object Call(object o, string method, params object[] args)
 	{
-		TestHandheld h = new TestHandheld(port, usb);
-		h.Identify(3, osMajor, osMinor, device);
+		object result = null;
+		UI(delegate () { result = Method(o, method, args.Length).Invoke(o, args); });
+		return result;
+	}
+
+	/// <summary>Starts a method of the form that shows a modal dialog</summary>
+	public static void BeginCall(object o, string method, params object[] args)
+	{
+		BeginUI(delegate () { Method(o, method, args.Length).Invoke(o, args); });
+	}
+
+	static MethodInfo Method(object o, string method, int count)
+	{
+		for (Type t = o.GetType(); t != null; t = t.BaseType)
+			foreach (MethodInfo m in t.GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+				if (m.Name == method && m.GetParameters().Length == count)
+					return m;
+		throw new MissingMethodException(method);
+	}
+
+	/// <summary>Answers a message box with the title by its button, and gives its text</summary>
+	public static string Answer(string title, string button)
+	{
+		Form f = Window(title);
+		string text = Get<string>(f, "msgbox_text");
+		foreach (Button b in Get<Button[]>(f, "buttons"))
+			if (b != null && b.Text == button)
+				f.Invoke(new MethodInvoker(b.PerformClick));
+		return text;
+	}
+
+	/// <summary>A new handheld link; one left open by a failed test is closed first</summary>
+	public static TestHandheld Handheld(int port, bool usb)
+	{
+		if (open != null)
+			Disconnect(open);
+		return open = new TestHandheld(port, usb);
+	}
+
+	/// <summary>Connects a handheld over TCP (or USB), past the trial dialog and the features</summary>
+	public static TestHandheld Connect(byte osMajor, byte osMinor, string device, int port, bool usb, string company)
+	{
+		TestHandheld h = Handheld(port, usb);
+		h.Identify(3, osMajor, osMinor, company + device);
 		Close(Window("DalveVan HandShare - Trial"));
 		h.Send(TestHandheld.FEATURES, new byte[] { 1, 1, 0, 0, 0, 0, 0 });
 		h.Expect(TestHandheld.CONTINUE);
@@ -156,12 +199,13 @@ public class App
 
 	public static TestHandheld Connect()
 	{
-		return Connect(5, 0, "TnT5", Port, false);
+		return Connect(5, 0, "TnT5", Port, false, "Palm");
 	}
 
 	/// <summary>Closes the handheld's side and waits until HandShare listens again</summary>
 	public static void Disconnect(TestHandheld h)
 	{
+		open = null;
 		h.Dispose();
 		Until(delegate () { return !RemoteMain.isConnected() && Get<Bitmap>("bitmap") == null; }, "disconnected");
 		WaitListening(net.mode == ConnectionMode.USB ? UsbPort : Port);

@@ -20,8 +20,8 @@ public class ConnectTests
 	[Fact]
 	public void AnotherProtocolVersionIsRefused()
 	{
-		TestHandheld h = new TestHandheld(App.Port, false);
-		h.Identify(4, 5, 0, "TnT5");
+		TestHandheld h = App.Handheld(App.Port, false);
+		h.Identify(4, 5, 0, "PalmTnT5");
 		Assert.Contains("does not match Handheld version 4",
 			App.CloseMessage("DalveVan HandShare"));
 		Assert.False(RemoteMain.isConnected());
@@ -35,8 +35,8 @@ public class ConnectTests
 			System.Windows.Forms.Application.ProductVersion + "\\NAMES");
 		names.SetValue("EXPIRED", DateTime.Today.AddDays(-14).ToShortDateString());
 		names.Close();
-		TestHandheld h = new TestHandheld(App.Port, false);
-		h.Identify(3, 5, 0, "XPRD");
+		TestHandheld h = App.Handheld(App.Port, false);
+		h.Identify(3, 5, 0, "PalmXPRD");
 		App.Close(App.Window("DalveVan HandShare - Trial"));
 		h.Expect(TestHandheld.DISCONNECT);
 		Assert.False(RemoteMain.isConnected());

@@ -51,7 +51,8 @@ public class TestHandheld : IDisposable
 		socket.Send(m);
 	}
 
-	public void Identify(byte protocol, byte osMajor, byte osMinor, string device)
+	/// <summary>Identification; id is the company and device IDs, 4 characters each</summary>
+	public void Identify(byte protocol, byte osMajor, byte osMinor, string id)
 	{
 		byte[] d = new byte[98];
 		d[0] = protocol;
@@ -59,7 +60,7 @@ public class TestHandheld : IDisposable
 		d[20] = 1;
 		d[21] = osMajor;
 		d[22] = osMinor;
-		Encoding.ASCII.GetBytes("Palm" + device + (device == "XPRD" ? "EXPIRED" : "TEST ID")).CopyTo(d, 24);
+		Encoding.ASCII.GetBytes(id + (id.EndsWith("XPRD") ? "EXPIRED" : "TEST ID")).CopyTo(d, 24);
 		Send(ID, d);
 	}
 
