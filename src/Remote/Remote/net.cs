@@ -1040,13 +1040,14 @@ namespace Remote
 		private void processDeviceInfo(ResponsePacket p) {
 			RemoteMain.fillInfo(p.Data,0,(int)p.DataLength);
 		}
+		private delegate void ClipboardDelegate(object data,bool copy);
 		private void processClipboard(ResponsePacket p) {
 			string s=Encoding.UTF8.GetString(p.Data,0,(int)p.DataLength);
 			// Massage device data into Windows format;
 			s=s.Replace("\r\n","\r");
 			s=s.Replace("\n","\r");
 			s=s.Replace("\r","\r\n");
-			try { System.Windows.Forms.Clipboard.SetDataObject(s,true); }
+			try { RemoteMain.Backdrop.Invoke(new ClipboardDelegate(System.Windows.Forms.Clipboard.SetDataObject),s,true); }
 			catch (Exception e) {
 				Console.Error.WriteLine(DateTime.Now+":\n"+e);
 				RemoteMain.ShowError("Error copying device clipboard to PC clipboard:"+e.Message);
