@@ -275,7 +275,7 @@ namespace Remote
                 INI.IniFile.WriteValue("HandShare.ini", "network", "mode", ((int)m).ToString());
             }
 
-			Dispose();
+			DialogResult = DialogResult.OK;
 		}
 
 		private void btnCancel_Click(object sender, System.EventArgs e)

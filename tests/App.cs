@@ -138,9 +138,10 @@ public class App
 		f.Invoke(new MethodInvoker(f.Close));
 	}
 
+	/// <summary>Clicks the button; what it opens is not waited for</summary>
 	public static void Click(Form f, string button)
 	{
-		f.Invoke(new MethodInvoker(Get<Button>(f, button).PerformClick));
+		f.BeginInvoke(new MethodInvoker(Get<Button>(f, button).PerformClick));
 	}
 
 	/// <summary>Calls a method of the form, public or not, on the forms' thread</summary>
@@ -177,12 +178,28 @@ public class App
 		return text;
 	}
 
+	/// <summary>A tap on the form's screen at the point: mouse down and click, as the screen gets them</summary>
+	public static void Tap(RemoteForm f, int x, int y)
+	{
+		Control screen = Get<Control>(f, "screen");
+		UI(delegate ()
+		{
+			Method(f, "screen_MouseDown", 2).Invoke(f, new object[] { screen, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+			Method(f, "screen_Click", 2).Invoke(f, new object[] { screen, EventArgs.Empty });
+		});
+	}
+
 	/// <summary>A new handheld link; one left open by a failed test is closed first</summary>
 	public static TestHandheld Handheld(int port, bool usb)
 	{
+		Release();
+		return open = new TestHandheld(port, usb);
+	}
+
+	public static void Release()
+	{
 		if (open != null)
 			Disconnect(open);
-		return open = new TestHandheld(port, usb);
 	}
 
 	/// <summary>Connects a handheld over TCP (or USB), past the trial dialog and the features</summary>

@@ -23,8 +23,7 @@ public class InputTests
 	public void ATapOnTheScreenReachesTheHandheldAtItsPoint()
 	{
 		TestHandheld h = ConnectWithScreen("Palm");
-		App.Call(App.Form, "screen_MouseDown", Screen, new MouseEventArgs(MouseButtons.Left, 1, 12, 34, 0));
-		App.Call(App.Form, "screen_Click", Screen, EventArgs.Empty);
+		App.Tap(App.Form, 12, 34);
 		Assert.Equal(new byte[] { 0, 12, 0, 34 }, h.Expect(84));
 		App.Disconnect(h);
 	}

@@ -1,0 +1,155 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using INI;
+using Remote;
+using Xunit;
+
+[Collection("App")]
+public class WindowTests
+{
+	static TestHandheld ConnectWithScreen()
+	{
+		TestHandheld h = App.Connect();
+		App.Screen(h, TestScreen.Make(160, 160, 8, false, TestScreen.Units(160, 160, 8, delegate (int x, int y) { return x < 80 ? 0 : 1; })));
+		return h;
+	}
+
+	[Theory]
+	[InlineData(RemoteForm.ImageFilter.BMP)]
+	[InlineData(RemoteForm.ImageFilter.JPG)]
+	[InlineData(RemoteForm.ImageFilter.GIF)]
+	[InlineData(RemoteForm.ImageFilter.PNG)]
+	[InlineData(RemoteForm.ImageFilter.TIF)]
+	public void SaveImageWritesAFileThatOpens(RemoteForm.ImageFilter filter)
+	{
+		TestHandheld h = ConnectWithScreen();
+		string file = Path.Combine(App.Dir, "saved." + filter);
+		App.Call(App.Form, "saveImageToFile", file, filter);
+		using (Image i = Image.FromFile(file))
+			Assert.Equal(new Size(160, 160), i.Size);
+		App.Disconnect(h);
+	}
+
+	[Fact]
+	public void RecordingWritesNumberedBitmaps()
+	{
+		TestHandheld h = ConnectWithScreen();
+		App.UI(delegate () { App.Form.startRecording(); });
+		byte[] screen = TestScreen.Make(160, 160, 8, false, TestScreen.Units(160, 160, 8, delegate (int x, int y) { return 2; }));
+		App.Screen(h, screen);
+		App.Screen(h, screen);
+		string dir = App.Get<string>(App.Form, "recordDir");
+		App.UI(delegate () { App.Form.stopRecording(); });
+		App.Until(delegate () { return File.Exists(Path.Combine(dir, "2.bmp")); }, "recorded screens");
+		using (Bitmap b = new Bitmap(Path.Combine(dir, "2.bmp")))
+			Assert.Equal(TestScreen.Colors[2].ToArgb(), b.GetPixel(5, 5).ToArgb());
+		App.Disconnect(h);
+	}
+
+	[Fact]
+	public void RotatingTurnsTheScreenAndTheTapPoints()
+	{
+		TestHandheld h = ConnectWithScreen();
+		SkinForm f = (SkinForm) App.Form;
+		App.Call(f, "rotateItem_Click", App.Get<MenuItem>(f, "rotRightItem"), EventArgs.Empty);
+		Bitmap shown = null;
+		App.UI(delegate () { shown = new Bitmap(App.Get<PictureBox>(f, "screen").Image); });
+		Assert.Equal(TestScreen.Colors[0].ToArgb(), shown.GetPixel(5, 10).ToArgb());
+		Assert.Equal(TestScreen.Colors[1].ToArgb(), shown.GetPixel(5, 100).ToArgb());
+		App.Tap(f, 10, 20);
+		Assert.Equal(new byte[] { 0, 20, 0, 149 }, h.Expect(84));
+		App.Disconnect(h);
+		Assert.Equal(OrientationType.North, f.GetOrientation());
+	}
+
+	[Fact]
+	public void ColourCompressionIsSentAndKeptInTheSettings()
+	{
+		TestHandheld h = ConnectWithScreen();
+		SkinForm f = (SkinForm) App.Form;
+		MenuItem item = App.Get<MenuItem>(f, "comp8_2Item");
+		App.Call(f, "compItem_Click", item, EventArgs.Empty);
+		Assert.Equal(new byte[] { 1 }, h.Expect(121));
+		Assert.Equal("1", IniFile.ReadValue("HandShare.ini", "network", "compression", ""));
+		App.Call(f, "compItem_Click", item, EventArgs.Empty);
+		Assert.Equal(new byte[] { 0 }, h.Expect(121));
+		Assert.Equal("0", IniFile.ReadValue("HandShare.ini", "network", "compression", ""));
+		App.Disconnect(h);
+	}
+
+	[Fact]
+	public void PresentationModeShowsTheScreenOnTheBackdropAndBack()
+	{
+		TestHandheld h = ConnectWithScreen();
+		App.UI(delegate () { RemoteMain.PresentationMode = true; });
+		Assert.IsType<PresentationForm>(App.Form);
+		Assert.True(RemoteMain.Backdrop.Visible);
+		Assert.True(App.Form.Visible);
+		Assert.NotNull(App.Get<PictureBox>(App.Form, "screen").Image);
+		App.UI(delegate () { RemoteMain.PresentationMode = false; });
+		Assert.IsType<SkinForm>(App.Form);
+		Assert.False(RemoteMain.Backdrop.Visible);
+		Assert.True(App.Form.Visible);
+		App.Disconnect(h);
+	}
+
+	[Fact]
+	public void DisconnectAsksThenSendsDisconnect()
+	{
+		TestHandheld h = ConnectWithScreen();
+		App.BeginCall(App.Form, "disconnect");
+		Assert.Equal("Are you sure you want to disconnect?", App.Answer("Disconnect Confirmation", "Yes"));
+		h.Expect(TestHandheld.DISCONNECT);
+		App.Disconnect(h);
+	}
+
+	static void Options(string mode, string port)
+	{
+		App.Release();
+		App.BeginUI(delegate () { RemoteMain.showOptions(); });
+		Form f = App.Window("DalveVan HandShare Options");
+		f.Invoke(new MethodInvoker(delegate ()
+		{
+			App.Get<RadioButton>(f, mode).Checked = true;
+			App.Get<TextBox>(f, "txtPort").Text = port;
+		}));
+		App.Click(f, "btnOK");
+	}
+
+	[Fact]
+	public void OptionsCheckThePortAndListenOnANewOneAtOnce()
+	{
+		Options("tcpRadio", "port");
+		Assert.Equal("Invalid port number", App.CloseMessage("DalveVan HandShare"));
+		Form f = App.Window("DalveVan HandShare Options");
+		f.Invoke(new MethodInvoker(delegate () { App.Get<TextBox>(f, "txtPort").Text = "65536"; }));
+		App.Click(f, "btnOK");
+		Assert.Equal("Port must be less than 65536", App.CloseMessage("DalveVan HandShare"));
+		App.Close(f);
+
+		int port = App.FreePort();
+		Options("tcpRadio", port.ToString());
+		App.WaitListening(port);
+		Assert.Equal(port.ToString(), IniFile.ReadValue("HandShare.ini", "network", "port", ""));
+		App.Port = port;
+		App.Disconnect(App.Connect());
+	}
+
+	[Fact]
+	public void AHandheldConnectsOverTheUsbStandIn()
+	{
+		Options("usbRadio", App.Port.ToString());
+		App.WaitListening(App.UsbPort);
+		Assert.Equal("0", IniFile.ReadValue("HandShare.ini", "network", "mode", ""));
+		TestHandheld h = App.Connect(5, 0, "TnT5", App.UsbPort, true, "Palm");
+		Bitmap b = App.Screen(h, TestScreen.Make(160, 160, 8, false, TestScreen.Units(160, 160, 8, delegate (int x, int y) { return 2; })));
+		Assert.Equal(TestScreen.Colors[2].ToArgb(), b.GetPixel(80, 80).ToArgb());
+		App.Call(App.Form, "OnKeyDown", new KeyEventArgs(Keys.F2));
+		Assert.Equal(new byte[] { 2, 5 }, h.Expect(86));
+		App.Disconnect(h);
+		Options("tcpRadio", App.Port.ToString());
+		App.WaitListening(App.Port);
+	}
+}
