@@ -114,11 +114,16 @@ public class App
 	/// <summary>Waits for an open window with the title</summary>
 	public static Form Window(string title)
 	{
+		return Window(title, false);
+	}
+
+	static Form Window(string title, bool message)
+	{
 		Form found = null;
 		Until(delegate ()
 		{
 			foreach (Form f in Application.OpenForms)
-				if (f.Visible && f.Text == title) found = f;
+				if (f.Visible && f.Text == title && (!message || f.GetType().Name == "MessageBoxForm")) found = f;
 			return found != null;
 		}, "window '" + title + "'");
 		return found;
@@ -127,7 +132,7 @@ public class App
 	/// <summary>Waits for a message box with the title, closes it and gives its text</summary>
 	public static string CloseMessage(string title)
 	{
-		Form f = Window(title);
+		Form f = Window(title, true);
 		string text = Get<string>(f, "msgbox_text");
 		Close(f);
 		return text;
@@ -170,7 +175,7 @@ public class App
 	/// <summary>Answers a message box with the title by its button, and gives its text</summary>
 	public static string Answer(string title, string button)
 	{
-		Form f = Window(title);
+		Form f = Window(title, true);
 		string text = Get<string>(f, "msgbox_text");
 		foreach (Button b in Get<Button[]>(f, "buttons"))
 			if (b != null && b.Text == button)

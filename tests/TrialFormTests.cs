@@ -2,6 +2,7 @@ using System;
 using Remote;
 using Xunit;
 
+[Collection("App")]
 public class TrialFormTests
 {
 	[Theory]
@@ -10,10 +11,14 @@ public class TrialFormTests
 	[InlineData(14, true)]
 	public void TheTrialExpiresFourteenDaysAfterItBegan(int daysAgo, bool expired)
 	{
-		Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
 		RemoteMain.INSTALL_DATE = DateTime.Today.AddDays(-daysAgo);
-		TrialForm form = new TrialForm("TESTID");
-		Assert.Equal(expired, form.isExpired());
-		form.Dispose();
+		bool isExpired = !expired;
+		App.UI(delegate ()
+		{
+			TrialForm form = new TrialForm("TESTID");
+			isExpired = form.isExpired();
+			form.Dispose();
+		});
+		Assert.Equal(expired, isExpired);
 	}
 }

@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[Collection("App")]
+public class SkinManagerTests : IDisposable
+{
+	static string repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../.."));
+	Process server;
+	string skins;
+
+	public SkinManagerTests()
+	{
+		int port = App.FreePort();
+		server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(repo, "bin/SkinServer.exe") + "\" \"" +
+			Path.Combine(repo, "stubs/SkinServer") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+		App.WaitListening(port);
+		WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
+		skins = Path.Combine(App.Dir, "Downloaded" + port) + Path.DirectorySeparatorChar;
+		Directory.CreateDirectory(skins);
+		typeof(SkinManager.SkinManager).GetField("SKIN_DIR", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, skins);
+	}
+
+	public void Dispose()
+	{
+		server.Kill();
+	}
+
+	static SkinManager.SkinManager Open(string[] ids)
+	{
+		SkinManager.SkinManager sm = null;
+		Thread t = new Thread(delegate ()
+		{
+			sm = new SkinManager.SkinManager(ids == null, ids);
+			Application.Run(sm);
+		});
+		t.SetApartmentState(ApartmentState.STA);
+		t.IsBackground = true;
+		t.Start();
+		App.Until(delegate () { return sm != null && sm.IsHandleCreated; }, "Skin Manager");
+		return sm;
+	}
+
+	static string[] Items(SkinManager.SkinManager sm)
+	{
+		string[] items = null;
+		App.Until(delegate ()
+		{
+			sm.Invoke(new MethodInvoker(delegate ()
+			{
+				ListBox list = App.Get<ListBox>(sm, "skinListBox");
+				items = new string[list.Items.Count];
+				list.Items.CopyTo(items, 0);
+			}));
+			return items.Length > 0;
+		}, "skin list");
+		return items;
+	}
+
+	[Fact]
+	public void TheListMarksNewAndUpdatedSkinsAndASkinDownloadsWithItsImages()
+	{
+		File.WriteAllText(skins + "Zire72.skin", "#1\nDeviceIDs = Zi72\n");
+		SkinManager.SkinManager sm = Open(null);
+		Assert.Equal(new string[] { "\t   Palm Treo 650", "* New *\t   Palm Tungsten T5", "* Updated * Palm Zire 72" }, Items(sm));
+
+		sm.Invoke(new MethodInvoker(delegate () { App.Get<ListBox>(sm, "skinListBox").SelectedIndex = 0; }));
+		App.Click(sm, "downloadButton");
+		App.Until(delegate () { return File.Exists(skins + "Treo650.bmp"); }, "skin image");
+		Assert.Equal(File.ReadAllText(Path.Combine(repo, "stubs/SkinServer/RemoteSkins/Treo650.skin")), File.ReadAllText(skins + "Treo650.skin"));
+		Assert.Equal(new FileInfo(Path.Combine(repo, "stubs/SkinServer/RemoteSkins/Treo650.bmp")).Length, new FileInfo(skins + "Treo650.bmp").Length);
+
+		App.Click(sm, "downloadButton");
+		Assert.Contains("You already have the 'Palm Treo 650' Skin", App.Answer("Duplicate Skin", "No"));
+		App.Close(sm);
+	}
+
+	[Fact]
+	public void DownloadingForDeviceIdsReportsInvalidAndUnknownIdsThenCloses()
+	{
+		SkinManager.SkinManager sm = Open(new string[] { "Zi72", "ABCD", "XX" });
+		Assert.Contains("The following Device IDs are invalid:\n\tXX", App.Answer("Invalid Application Command", "Yes"));
+		Assert.Equal("Skins are not available for the following Device IDs:\n\t'ABCD'", App.CloseMessage("HandShare SkinManager"));
+		App.Until(delegate () { return sm.IsDisposed; }, "Skin Manager closed");
+		Assert.True(File.Exists(skins + "Zire72.skin"));
+		Assert.True(File.Exists(skins + "Zire72.bmp"));
+	}
+
+	[Fact]
+	public void AServerThatDoesNotAnswerIsReported()
+	{
+		WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", App.FreePort());
+		SkinManager.SkinManager sm = Open(null);
+		Assert.Contains("This program must communicate on the Internet", App.CloseMessage("Download Error"));
+		App.Close(sm);
+	}
+}
