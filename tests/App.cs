@@ -39,12 +39,32 @@ public class App
 			Port = FreePort();
 			UsbPort = FreePort();
 			Environment.SetEnvironmentVariable("HANDSHARE_USB_PORT", UsbPort.ToString());
+			// no X input method: Xlib's input method is not safe with the forms the network thread shows
+			Environment.SetEnvironmentVariable("XMODIFIERS", "@im=none");
 			File.WriteAllText(Path.Combine(Dir, "HandShare.ini"),
 				"[network]\nmode=1\nport=" + Port + "\n[skins]\ndownload=TnT5,\n");
 			Environment.CurrentDirectory = Dir;
 			Thread t = new Thread(delegate ()
 			{
-				typeof(RemoteMain).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+				try
+				{
+					typeof(RemoteMain).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+				}
+				catch (TargetInvocationException)
+				{
+				}
+				// Mono's X11 message loop can die on its timer list when forms run on two threads,
+				// as HandShare's network thread shows dialogs: go on with the forms' messages
+				while (true)
+				{
+					try
+					{
+						Application.Run();
+					}
+					catch (InvalidOperationException)
+					{
+					}
+				}
 			});
 			t.SetApartmentState(ApartmentState.STA);
 			t.IsBackground = true;
@@ -140,7 +160,8 @@ public class App
 
 	public static void Close(Form f)
 	{
-		f.Invoke(new MethodInvoker(f.Close));
+		f.BeginInvoke(new MethodInvoker(f.Close));
+		Until(delegate () { return f.IsDisposed || !f.Visible; }, "'" + f.Text + "' closed");
 	}
 
 	/// <summary>Clicks the button; what it opens is not waited for</summary>
@@ -179,7 +200,7 @@ public class App
 		string text = Get<string>(f, "msgbox_text");
 		foreach (Button b in Get<Button[]>(f, "buttons"))
 			if (b != null && b.Text == button)
-				f.Invoke(new MethodInvoker(b.PerformClick));
+				f.BeginInvoke(new MethodInvoker(b.PerformClick));
 		return text;
 	}
 
