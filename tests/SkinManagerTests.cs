@@ -12,11 +12,13 @@ public class SkinManagerTests : IDisposable
 {
 	static string repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../.."));
 	Process server;
+	int port;
 	string skins;
+	SkinManager.SkinManager sm;
 
 	public SkinManagerTests()
 	{
-		int port = App.FreePort();
+		port = App.FreePort();
 		server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(repo, "bin/SkinServer.exe") + "\" \"" +
 			Path.Combine(repo, "stubs/SkinServer") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
 		App.WaitListening(port);
@@ -28,12 +30,14 @@ public class SkinManagerTests : IDisposable
 
 	public void Dispose()
 	{
+		if (sm != null && !sm.IsDisposed)
+			App.Close(sm);
 		server.Kill();
 	}
 
-	static SkinManager.SkinManager Open(string[] ids)
+	/// <summary>A Skin Manager on a thread of its own, as its Main runs it</summary>
+	SkinManager.SkinManager Open(string[] ids)
 	{
-		SkinManager.SkinManager sm = null;
 		Thread t = new Thread(delegate ()
 		{
 			sm = new SkinManager.SkinManager(ids == null, ids);
@@ -66,7 +70,7 @@ public class SkinManagerTests : IDisposable
 	public void TheListMarksNewAndUpdatedSkinsAndASkinDownloadsWithItsImages()
 	{
 		File.WriteAllText(skins + "Zire72.skin", "#1\nDeviceIDs = Zi72\n");
-		SkinManager.SkinManager sm = Open(null);
+		Open(null);
 		Assert.Equal(new string[] { "\t   Palm Treo 650", "* New *\t   Palm Tungsten T5", "* Updated * Palm Zire 72" }, Items(sm));
 
 		sm.Invoke(new MethodInvoker(delegate () { App.Get<ListBox>(sm, "skinListBox").SelectedIndex = 0; }));
@@ -77,26 +81,37 @@ public class SkinManagerTests : IDisposable
 
 		App.Click(sm, "downloadButton");
 		Assert.Contains("You already have the 'Palm Treo 650' Skin", App.Answer("Duplicate Skin", "No"));
-		App.Close(sm);
 	}
 
 	[Fact]
-	public void DownloadingForDeviceIdsReportsInvalidAndUnknownIdsThenCloses()
+	public void DownloadingForDeviceIdsGetsTheirSkinsThenCloses()
 	{
-		SkinManager.SkinManager sm = Open(new string[] { "Zi72", "ABCD", "XX" });
+		string dir = Path.Combine(App.Dir, "Command" + port);
+		Directory.CreateDirectory(dir);
+		File.Copy(Path.Combine(App.Dir, "Form.ico"), Path.Combine(dir, "Form.ico"));
+		ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(repo, "bin/SkinManager.exe") + "\" -c Zi72");
+		start.UseShellExecute = false;
+		start.WorkingDirectory = dir;
+		start.EnvironmentVariables["http_proxy"] = "http://127.0.0.1:" + port;
+		Process p = Process.Start(start);
+		Assert.True(p.WaitForExit(30000));
+		Assert.True(File.Exists(Path.Combine(dir, "Skins/Zire72.skin")));
+		Assert.True(File.Exists(Path.Combine(dir, "Skins/Zire72.bmp")));
+	}
+
+	[Fact]
+	public void InvalidAndUnknownDeviceIdsAreReported()
+	{
+		Open(new string[] { "ABCD", "XX" });
 		Assert.Contains("The following Device IDs are invalid:\n\tXX", App.Answer("Invalid Application Command", "Yes"));
 		Assert.Equal("Skins are not available for the following Device IDs:\n\t'ABCD'", App.CloseMessage("HandShare SkinManager"));
-		App.Until(delegate () { return sm.IsDisposed; }, "Skin Manager closed");
-		Assert.True(File.Exists(skins + "Zire72.skin"));
-		Assert.True(File.Exists(skins + "Zire72.bmp"));
 	}
 
 	[Fact]
 	public void AServerThatDoesNotAnswerIsReported()
 	{
 		WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", App.FreePort());
-		SkinManager.SkinManager sm = Open(null);
+		Open(null);
 		Assert.Contains("This program must communicate on the Internet", App.CloseMessage("Download Error"));
-		App.Close(sm);
 	}
 }
