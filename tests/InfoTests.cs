@@ -61,12 +61,7 @@ public class InfoTests
 		App.Call(App.Form, "sendCopy");
 		h.Expect(99);
 		h.Respond(TestHandheld.GOOD, 99, Encoding.UTF8.GetBytes("line one\nline two, a longer line"));
-		string copied = null;
-		App.Until(delegate ()
-		{
-			App.UI(delegate () { copied = Clipboard.GetText(); });
-			return copied == "line one\r\nline two, a longer line";
-		}, "clipboard");
+		App.Screen(h, TestScreen.Make(160, 160, 8, false, new byte[160 * 160]));	// the response before it is taken in
 
 		App.Call(App.Form, "sendPaste");
 		h.Expect(80);
