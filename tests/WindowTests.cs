@@ -96,6 +96,50 @@ public class WindowTests
 	}
 
 	[Fact]
+	public void TheBackdropShowsTheSkinWindowAndAWebPage()
+	{
+		TestHandheld h = ConnectWithScreen();
+		App.UI(delegate () { RemoteMain.PresentationMode = true; });
+		Backdrop b = RemoteMain.Backdrop;
+		App.UI(delegate () { b.Border = BorderMode.Skin; });
+		Assert.IsType<SkinForm>(App.Form);
+		Assert.True(App.Form.Visible);
+		App.UI(delegate () { b.Border = BorderMode.Standard; });
+		Assert.IsType<PresentationForm>(App.Form);
+
+		App.BeginCall(b, "bgWebItem_Click", b, EventArgs.Empty);
+		Form chooser = App.Window("Web Page");
+		chooser.Invoke(new MethodInvoker(delegate () { ((URLChooser) chooser).URL = "http://example.test/"; }));
+		App.Click(chooser, "okButton");
+		Control browser = App.Get<Control>(b, "browser");
+		App.Until(delegate () { return browser.Visible && browser.Text == "http://example.test/"; }, "web page");
+		App.UI(delegate () { RemoteMain.PresentationMode = false; });
+		Assert.Equal("URL", INI.IniFile.ReadValue("HandShare.ini", "presentation", "state", ""));
+		App.Disconnect(h);
+	}
+
+	[Fact]
+	public void StatisticsAboutAndTheKeyboardFunctionsShow()
+	{
+		TestHandheld h = ConnectWithScreen();
+		App.UI(delegate () { RemoteMain.showStats(); });
+		Form stats = App.Window("DalveVan HandShare - Statistics");
+		App.Screen(h, TestScreen.Make(160, 160, 8, false, new byte[160 * 160]));
+		int rows = 0;
+		stats.Invoke(new MethodInvoker(delegate () { rows = App.Get<System.Data.DataTable>(stats, "statsTable").Rows.Count; }));
+		Assert.Equal(1, rows);
+		App.Close(stats);
+
+		App.BeginUI(delegate () { RemoteMain.showAbout(); });
+		Form about = App.Window("About DalveVan HandShare");
+		Assert.Contains("Trial version", App.Get<Label>(about, "infoLabel").Text);
+		App.Close(about);
+		App.BeginUI(delegate () { RemoteMain.showShortcuts(); });
+		App.Close(App.Window("Keyboard/Mouse Functions"));
+		App.Disconnect(h);
+	}
+
+	[Fact]
 	public void DisconnectAsksThenSendsDisconnect()
 	{
 		TestHandheld h = ConnectWithScreen();

@@ -169,6 +169,7 @@ namespace Remote
 			this.dataGrid1.RowHeaderWidth = 15;
 			this.dataGrid1.Size = new System.Drawing.Size(408, 144);
 			this.dataGrid1.TabIndex = 0;
+			this.dataGrid1.TabStop = false;
 			this.dataGrid1.TableStyles.AddRange(new System.Windows.Forms.DataGridTableStyle[] {
 																								  this.tableStyle});
 			// 
