@@ -144,7 +144,7 @@ namespace Remote
                 prevLoc = screen.Location;
                 prevDrawMode = screen.DrawModeAlways;
                 screen.RemoveOwnedForm(toolbar);
-                screen.Hide();
+                screen.RemoteVisible(false);
                 screen.ContextMenu = oldMenu;
                 screen.ClearDrawing();
                 screen.DragMode = false;
@@ -322,6 +322,7 @@ namespace Remote
         public new void Show()
         {
             base.Show();
+            screen.BringToFront();
             screen.Focus();
         }
 
@@ -996,7 +997,7 @@ namespace Remote
             line = ini.ReadValue(INI_KEY, "pcustom", "");
             if (line.Length > 0)
             {
-                string[] values = line.Split(new char[] {';'});
+                string[] values = line.TrimEnd(';').Split(new char[] {';'});
                 int[] temp = new int[values.Length];
                 for (int i = 0; i < values.Length; i++)
                 {
@@ -1011,7 +1012,7 @@ namespace Remote
             line = ini.ReadValue(INI_KEY, "bgcustom", "");
             if (line.Length > 0)
             {
-                string[] values = line.Split(new char[] {';'});
+                string[] values = line.TrimEnd(';').Split(new char[] {';'});
                 int[] temp = new int[values.Length];
                 for (int i = 0; i < values.Length; i++)
                 {

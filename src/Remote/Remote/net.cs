@@ -23,7 +23,7 @@ namespace Remote
 
 		public static bool debug=false;
 		public static int port=6868;
-		private const string DEBUG_DIR="Debug\\", DEBUG_FILE=DEBUG_DIR+"debug.txt";
+		private const string DEBUG_DIR="Debug/", DEBUG_FILE=DEBUG_DIR+"debug.txt";
 
 		public static ConnectionMode mode=ConnectionMode.USB;
 		public static bool abort=false;
@@ -895,7 +895,7 @@ namespace Remote
 				// Decompress bitmap
 				if (dblBuffered) {
 					if (debug) {
-						writeFile("Debug\\compressed"+imageCount+".dat",b,off,len-off);
+						writeFile("Debug/compressed"+imageCount+".dat",b,off,len-off);
 					}
 					switch (bitDepth) {
 						case 1:		len=Decomp1Bit(b,ibuf,off,len); break;
@@ -910,7 +910,7 @@ namespace Remote
 						over = osMajor>4;
 					}
 					off = 0;
-					if (debug) writeFile("Debug\\decompressed"+imageCount+".dat",b,off,len-off);
+					if (debug) writeFile("Debug/decompressed"+imageCount+".dat",b,off,len-off);
 					ibuf[off+1]=0x4d;
 				}
 				else {
@@ -953,13 +953,13 @@ namespace Remote
 
 					byte[] newBuf=new byte[len];
 					Array.Copy(b,off,newBuf,0,offset);
-					if (debug) writeFile("Debug\\screen"+imageCount+"~.bmp",b,off,len);
+					if (debug) writeFile("Debug/screen"+imageCount+"~.bmp",b,off,len);
 					// row data is stored 'upside-down' so we flip it first
 					for (int ii=0,jjj = jj - 1; ii < jj; ii++,jjj--) 
 					{
 						Array.Copy(b,off+jjj*l+(int)offset,newBuf,ii*l+(int)offset,l);
 					}
-					if (debug) writeFile("Debug\\screen"+imageCount+".bmp",b,off,len);
+					if (debug) writeFile("Debug/screen"+imageCount+".bmp",b,off,len);
 					MemoryStream msi = new MemoryStream(newBuf,0,newBuf.Length,true,true);
 					dbg(
 						"xo=" + xo +
