@@ -133,6 +133,7 @@ namespace Remote
 		{
 			this.screen.Name = "screen";
 
+			this.AutoScale = false;
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.ClientSize = new System.Drawing.Size(320, 320);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;

@@ -88,10 +88,45 @@ public class WindowTests
 		Assert.True(RemoteMain.Backdrop.Visible);
 		Assert.True(App.Form.Visible);
 		Assert.NotNull(App.Get<PictureBox>(App.Form, "screen").Image);
+		Assert.Equal(Screen.PrimaryScreen.Bounds.Size, RemoteMain.Backdrop.Size);
+		App.UI(delegate () { RemoteMain.Backdrop.Border = BorderMode.None; });
+		Assert.Equal(FormBorderStyle.None, App.Form.FormBorderStyle);
 		App.UI(delegate () { RemoteMain.PresentationMode = false; });
 		Assert.IsType<SkinForm>(App.Form);
 		Assert.False(RemoteMain.Backdrop.Visible);
 		Assert.True(App.Form.Visible);
+
+		// the settings saved on the way out are read by the next backdrop (the next start)
+		Backdrop next = null;
+		App.UI(delegate () { next = new Backdrop(); });
+		Assert.Equal(BorderMode.None, next.Border);
+		App.UI(delegate () { next.Dispose(); RemoteMain.Backdrop.Border = BorderMode.Standard; });
+		App.Disconnect(h);
+	}
+
+	[Fact]
+	public void AnnotationDrawsOnTheScreenWithoutTapping()
+	{
+		TestHandheld h = ConnectWithScreen();
+		App.UI(delegate () { RemoteMain.PresentationMode = true; });
+		Backdrop b = RemoteMain.Backdrop;
+		DrawingToolbar toolbar = App.Get<DrawingToolbar>(b, "toolbar");
+		RemoteForm f = App.Form;
+		Control screen = App.Get<Control>(f, "screen");
+		App.Call(toolbar, "alwaysOnButton_Click", toolbar.alwaysOnButton, EventArgs.Empty);
+		App.UI(delegate () { b.showToolbar(true); toolbar.Refresh(); });
+		App.Call(f, "screen_MouseDown", screen, new MouseEventArgs(MouseButtons.Left, 1, 20, 20, 0));
+		App.Call(f, "screen_MouseMove", screen, new MouseEventArgs(MouseButtons.Left, 0, 60, 60, 0));
+		App.Call(f, "screen_MouseUp", screen, new MouseEventArgs(MouseButtons.Left, 1, 60, 60, 0));
+		App.Call(f, "screen_Click", screen, EventArgs.Empty);
+		Assert.True(App.Get<bool>(f, "hasDrawing"));
+		App.Call(b, "clearDrawingItem_Click", b, EventArgs.Empty);
+		Assert.False(App.Get<bool>(f, "hasDrawing"));
+
+		App.Call(toolbar, "alwaysOnButton_Click", toolbar.alwaysOnButton, EventArgs.Empty);
+		App.Tap(f, 10, 20);
+		Assert.Equal(new byte[] { 0, 10, 0, 20 }, h.Expect(84));
+		App.UI(delegate () { b.showToolbar(false); RemoteMain.PresentationMode = false; });
 		App.Disconnect(h);
 	}
 

@@ -748,6 +748,7 @@ namespace Remote
             // 
             // Backdrop
             // 
+            this.AutoScale = false;
             this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
             this.BackColor = System.Drawing.Color.Black;
             this.ClientSize = new System.Drawing.Size(472, 416);
