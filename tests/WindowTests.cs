@@ -154,6 +154,20 @@ public class WindowTests
 	}
 
 	[Fact]
+	public void DebugWritesItsLogAndTheScreensUnderDebug()
+	{
+		TestHandheld h = ConnectWithScreen();
+		MenuItem item = App.Get<MenuItem>(App.Form, "debugItem");
+		App.Call(App.Form, "debugItem_Click", item, EventArgs.Empty);
+		App.Screen(h, TestScreen.Make(160, 160, 8, false, new byte[160 * 160]));
+		App.Call(App.Form, "debugItem_Click", item, EventArgs.Empty);
+		string dir = Path.Combine(App.Dir, "Debug");
+		Assert.Contains("----- Debug stopped", File.ReadAllText(Path.Combine(dir, "debug.txt")));
+		Assert.NotEmpty(Directory.GetFiles(dir, "screen*.bmp"));
+		App.Disconnect(h);
+	}
+
+	[Fact]
 	public void StatisticsAboutAndTheKeyboardFunctionsShow()
 	{
 		TestHandheld h = ConnectWithScreen();
