@@ -322,7 +322,6 @@ namespace Remote
         public new void Show()
         {
             base.Show();
-            screen.BringToFront();
             screen.Focus();
         }
 
