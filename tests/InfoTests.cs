@@ -138,6 +138,21 @@ public class InfoTests
 		}, "list");
 		Assert.Equal("MemoDB".PadRight(32) + "  memo    DATA      4660", item);
 
+		// Details, then its Done ends the modal dialog: the list and the skin window answer again
+		bool returned = false;
+		App.BeginUI(delegate ()
+		{
+			list.SelectedIndex = 0;
+			App.Get<Button>(f, "btnDetails").PerformClick();
+			returned = true;
+		});
+		Form detail = App.Window("Database Detail");
+		Assert.Equal("MemoDB", App.Get<TextBox>(detail, "txtName").Text);
+		App.Click(detail, "btnDone");
+		App.Until(delegate () { return returned && f.Enabled && App.Get<SkinForm>("skinForm").Enabled; }, "detail closed");
+		App.Click(f, "btnDone");
+		App.Until(delegate () { return f.IsDisposed; }, "list closed");
+
 		App.Call(App.Form, "showDBList");
 		h.Expect(68);
 		h.Respond(TestHandheld.ERROR, 68, new byte[] { 0x02, 0x07, 0, 0 });

@@ -512,7 +512,7 @@ namespace Remote
 		{
 			try
 			{
-				Dispose();
+				DialogResult = DialogResult.OK;
 			}
 			catch (Exception)
 			{
