@@ -188,6 +188,48 @@ public class WindowTests
 		App.Disconnect(h);
 	}
 
+	static int SkinsItems(SkinForm f)
+	{
+		int count = 0;
+		App.UI(delegate ()
+		{
+			foreach (MenuItem item in f.ContextMenu.MenuItems)
+				if (item == App.Get<MenuItem>(f, "skinsItem")) count++;
+		});
+		return count;
+	}
+
+	[Fact]
+	public void TheSkinsMenuStandsOnceWhileDisconnectedAndTheMenuOpensWhileConnected()
+	{
+		SkinForm f = App.Get<SkinForm>("skinForm");
+		RemoteMain.SkinsVisible = true;	// [skins] visible=1: the menu built again, told twice it is disconnected as at the start
+		App.Call(f, "RemoteVisible", true);
+		App.Call(f, "disconnected");
+		App.Call(f, "disconnected");
+		try
+		{
+			for (int i = 0; i < 2; i++)
+			{
+				Assert.Equal(1, SkinsItems(f));
+				TestHandheld h = App.Connect();
+				Assert.Equal(0, SkinsItems(f));
+				bool opened = false;
+				f.ContextMenu.Popup += delegate (object sender, EventArgs e) { opened = true; };
+				App.BeginUI(delegate () { f.ContextMenu.Show(f, new Point(20, 20)); });
+				App.Until(delegate () { return opened; }, "skin menu");
+				App.UI(delegate () { typeof(ContextMenu).GetMethod("Hide", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f.ContextMenu, null); });
+				App.Disconnect(h);
+			}
+			Assert.Equal(1, SkinsItems(f));
+		}
+		finally
+		{
+			RemoteMain.SkinsVisible = false;
+			App.Call(f, "RemoteVisible", true);
+		}
+	}
+
 	[Fact]
 	public void DisconnectAsksThenSendsDisconnect()
 	{

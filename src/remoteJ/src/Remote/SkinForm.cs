@@ -129,7 +129,7 @@ namespace Remote
       infoItem.Enabled = false;
       disconnectItem.Enabled = false;
       compItem.Enabled = false;
-      if (RemoteMain.SkinsVisible)
+      if (RemoteMain.SkinsVisible && !menu.MenuItems.Contains(skinsItem))
         menu.MenuItems.Add(0, skinsItem);
       base.disconnected();
       isConnected = false;
