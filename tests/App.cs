@@ -18,7 +18,7 @@ using Xunit;
 public class App
 {
 	public static string Dir;
-	public static int Port, UsbPort;
+	public static int Port, UsbPort, Exits;
 	static bool started;
 	static TestHandheld open;
 
@@ -46,12 +46,13 @@ public class App
 			Environment.CurrentDirectory = Dir;
 			Thread t = new Thread(delegate ()
 			{
-				try
+				// Main again after its Exit ended it, as a new start: the old network thread ends first,
+				// then the exit flags are cleared
+				while (Main())
 				{
-					typeof(RemoteMain).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-				}
-				catch (TargetInvocationException)
-				{
+					Get<Thread>(Get<net>("network"), "rt").Join();
+					typeof(RemoteMain).GetField("exiting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+					net.abort = false;
 				}
 				// Mono's X11 message loop can die on its timer list when forms run on two threads,
 				// as HandShare's network thread shows dialogs: go on with the forms' messages
@@ -70,6 +71,21 @@ public class App
 			t.IsBackground = true;
 			t.Start();
 			WaitListening(Port);
+		}
+	}
+
+	/// <summary>Runs HandShare's Main; true when it returned (Exits counts those)</summary>
+	static bool Main()
+	{
+		try
+		{
+			typeof(RemoteMain).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+			Exits++;
+			return true;
+		}
+		catch (TargetInvocationException)
+		{
+			return false;
 		}
 	}
 

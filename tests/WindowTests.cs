@@ -240,6 +240,25 @@ public class WindowTests
 		App.Disconnect(h);
 	}
 
+	[Fact]
+	public void ExitEndsHandShareAfterPresentationModeTheToolbarAndStatistics()
+	{
+		TestHandheld h = App.Connect();
+		App.UI(delegate ()
+		{
+			RemoteMain.PresentationMode = true;
+			RemoteMain.Backdrop.showToolbar(true);
+			RemoteMain.showStats();
+			RemoteMain.PresentationMode = false;
+		});
+		App.Disconnect(h);
+		int exits = App.Exits;
+		App.BeginCall(App.Form, "exit");
+		App.Until(delegate () { return App.Exits > exits; }, "Main returned");
+		App.WaitListening(App.Port);
+		App.Until(delegate () { return App.Form.Visible; }, "HandShare started again");
+	}
+
 	static void Options(string mode, string port)
 	{
 		App.Release();

@@ -774,11 +774,11 @@ namespace Remote
             network.stop();
             if (curForm != null && curForm.InvokeRequired)
             {
-                curForm.BeginInvoke(new FormDelegate(Application.Exit));
+                curForm.BeginInvoke(new FormDelegate(Application.ExitThread));
             }
             else
             {
-                Application.Exit();
+                Application.ExitThread();
             }
         }
 
