@@ -40,50 +40,60 @@ public class App
 			UsbPort = FreePort();
 			Environment.SetEnvironmentVariable("HANDSHARE_USB_PORT", UsbPort.ToString());
 			// no X input method: Xlib's input method is not safe with the forms the network thread shows
+			// (nor with the forms' windows destroyed by an Exit, before HandShare starts again)
 			Environment.SetEnvironmentVariable("XMODIFIERS", "@im=none");
+			Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
 			File.WriteAllText(Path.Combine(Dir, "HandShare.ini"),
 				"[network]\nmode=1\nport=" + Port + "\n[skins]\ndownload=TnT5,\n");
 			Environment.CurrentDirectory = Dir;
 			Thread t = new Thread(delegate ()
 			{
-				// Main again after its Exit ended it, as a new start: the old network thread ends first,
-				// then the exit flags are cleared
-				while (Main())
+				while (true)
 				{
+					// Mono's X11 message loop can die on its timer list when forms run on two threads,
+					// as HandShare's network thread shows dialogs: go on with the forms' messages
+					if (!Run(true))
+						while (!Run(false))
+						{
+						}
+					// HandShare's Exit ended it: it starts again, as a new start: the old network thread
+					// ends first, then the exit flags are cleared
+					Exits++;
 					Get<Thread>(Get<net>("network"), "rt").Join();
 					typeof(RemoteMain).GetField("exiting", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
 					net.abort = false;
-				}
-				// Mono's X11 message loop can die on its timer list when forms run on two threads,
-				// as HandShare's network thread shows dialogs: go on with the forms' messages
-				while (true)
-				{
-					try
-					{
-						Application.Run();
-					}
-					catch (InvalidOperationException)
-					{
-					}
 				}
 			});
 			t.SetApartmentState(ApartmentState.STA);
 			t.IsBackground = true;
 			t.Start();
-			WaitListening(Port);
+			WaitStarted();
 		}
 	}
 
-	/// <summary>Runs HandShare's Main; true when it returned (Exits counts those)</summary>
-	static bool Main()
+	/// <summary>Waits until HandShare listens and shows its window</summary>
+	public static void WaitStarted()
+	{
+		WaitListening(Port);
+		Until(delegate () { return Form != null && Form.Visible; }, "HandShare started");
+	}
+
+	/// <summary>Runs HandShare's Main, or the forms' messages alone; false when the message loop died</summary>
+	static bool Run(bool main)
 	{
 		try
 		{
-			typeof(RemoteMain).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-			Exits++;
+			if (main)
+				typeof(RemoteMain).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+			else
+				Application.Run();
 			return true;
 		}
 		catch (TargetInvocationException)
+		{
+			return false;
+		}
+		catch (InvalidOperationException)
 		{
 			return false;
 		}

@@ -254,9 +254,8 @@ public class WindowTests
 		App.Disconnect(h);
 		int exits = App.Exits;
 		App.BeginCall(App.Form, "exit");
-		App.Until(delegate () { return App.Exits > exits; }, "Main returned");
-		App.WaitListening(App.Port);
-		App.Until(delegate () { return App.Form.Visible; }, "HandShare started again");
+		App.Until(delegate () { return App.Exits > exits; }, "HandShare ended");
+		App.WaitStarted();
 	}
 
 	static void Options(string mode, string port)
