@@ -36,10 +36,10 @@ public class InputTests
 		{
 			RemoteForm f = App.Form;
 			f.drawStart(Screen, new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0));
-			f.drawLine(Screen, new MouseEventArgs(MouseButtons.Left, 0, 30, 20, 0));
-			f.drawEnd(Screen, new MouseEventArgs(MouseButtons.Left, 1, 30, 20, 0));
+			f.drawLine(Screen, new MouseEventArgs(MouseButtons.Left, 0, 30, 100, 0));	// below the silkscreen strip's height
+			f.drawEnd(Screen, new MouseEventArgs(MouseButtons.Left, 1, 30, 100, 0));
 		});
-		Assert.Equal(new byte[] { 0, 30, 0, 20 }, h.Expect(97));
+		Assert.Equal(new byte[] { 0, 30, 0, 100 }, h.Expect(97));
 		h.Expect(98);
 		App.Disconnect(h);
 	}
