@@ -139,17 +139,12 @@ public class InfoTests
 		Assert.Equal("MemoDB".PadRight(32) + "  memo    DATA      4660", item);
 
 		// Details, then its Done ends the modal dialog: the list and the skin window answer again
-		bool returned = false;
-		App.BeginUI(delegate ()
-		{
-			list.SelectedIndex = 0;
-			App.Get<Button>(f, "btnDetails").PerformClick();
-			returned = true;
-		});
+		f.Invoke(new MethodInvoker(delegate () { list.SelectedIndex = 0; }));
+		App.BeginCall(f, "btnDetails_Click", f, EventArgs.Empty);
 		Form detail = App.Window("Database Detail");
 		Assert.Equal("MemoDB", App.Get<TextBox>(detail, "txtName").Text);
 		App.Click(detail, "btnDone");
-		App.Until(delegate () { return returned && f.Enabled && App.Get<SkinForm>("skinForm").Enabled; }, "detail closed");
+		App.Until(delegate () { return f.Enabled && App.Get<SkinForm>("skinForm").Enabled; }, "detail closed");
 		App.Click(f, "btnDone");
 		App.Until(delegate () { return f.IsDisposed; }, "list closed");
 
