@@ -95,6 +95,16 @@ public class WindowTests
 		Assert.IsType<SkinForm>(App.Form);
 		Assert.False(RemoteMain.Backdrop.Visible);
 		Assert.True(App.Form.Visible);
+		// the skin window shows the handheld's screen again, not the skin over it
+		Control lcd = App.Get<Control>(App.Form, "screen");
+		App.Until(delegate ()
+		{
+			using (Bitmap shown = new Bitmap(1, 1))
+			{
+				App.UI(delegate () { using (Graphics g = Graphics.FromImage(shown)) g.CopyFromScreen(lcd.PointToScreen(new Point(lcd.Width / 4, lcd.Height / 2)), Point.Empty, shown.Size); });
+				return shown.GetPixel(0, 0).ToArgb() == TestScreen.Colors[0].ToArgb();
+			}
+		}, "the handheld's screen in the skin window");
 
 		// the settings saved on the way out are read by the next backdrop (the next start)
 		Backdrop next = null;

@@ -139,7 +139,14 @@ namespace Remote
     {
       base.RemoteVisible(visible);
       if (visible)
+      {
+        // ShowInTaskbar made the window again and its children are stacked anew, the
+        // touchscreen over the screen: BringToFront alone does nothing while the screen
+        // is first among them already, so it goes to the back and then to the front
+        screen.SendToBack();
+        screen.BringToFront();
         Invalidate(Bounds, false);
+      }
     }
 
     public override Size GetInputSize()
