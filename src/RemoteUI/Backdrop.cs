@@ -204,6 +204,7 @@ namespace Remote
 
                 if (!Visible)
                     Show();
+                screen.Activate();
 
                 if (showToolbarItem.Checked)
                     showToolbar(true);
