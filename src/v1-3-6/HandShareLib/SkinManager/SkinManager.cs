@@ -432,10 +432,10 @@ namespace SkinManager
 			if (download != null) return;  // there is a download in progress
 
 			bool finished = false;
+			try {
+				Invoke(new _EmptyDelegate(ResetProgress));
+			} catch (Exception) {}
 			lock (dlQueue) {
-				try {
-					Invoke(new _EmptyDelegate(ResetProgress));
-				} catch (Exception) {}
 				
 				while (showingError)  {
 					// dont' close until the users dismisses the error message.
