@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -66,12 +68,34 @@ public class SkinManagerTests : IDisposable
 		return items;
 	}
 
+	/// <summary>A server on a free port that answers one request with the given response and closes</summary>
+	static int Server(string response)
+	{
+		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		Thread t = new Thread(delegate ()
+		{
+			using (Socket s = listener.AcceptSocket())
+			{
+				s.Receive(new byte[4096]);
+				s.Send(Encoding.ASCII.GetBytes(response));
+				s.Shutdown(SocketShutdown.Both);
+			}
+			listener.Stop();
+		});
+		t.IsBackground = true;
+		t.Start();
+		return ((IPEndPoint) listener.LocalEndpoint).Port;
+	}
+
 	[Fact]
 	public void TheListMarksNewAndUpdatedSkinsAndASkinDownloadsWithItsImages()
 	{
 		File.WriteAllText(skins + "Zire72.skin", "#1\nDeviceIDs = Zi72\n");
+		// an installed skin of several device IDs is marked once
+		File.WriteAllText(skins + "Treo650.skin", "#0\nDeviceIDs = H102, D053\n");
 		Open(null);
-		Assert.Equal(new string[] { "\t   Palm Treo 650", "* New *\t   Palm Tungsten T5", "* Updated * Palm Zire 72" }, Items(sm));
+		Assert.Equal(new string[] { "* Updated * Palm Treo 650", "* New *\t   Palm Tungsten T5", "* Updated * Palm Zire 72" }, Items(sm));
 
 		sm.Invoke(new MethodInvoker(delegate () { App.Get<ListBox>(sm, "skinListBox").SelectedIndex = 0; }));
 		App.Click(sm, "downloadButton");
@@ -79,6 +103,8 @@ public class SkinManagerTests : IDisposable
 		Assert.Equal(File.ReadAllText(Path.Combine(repo, "stubs/SkinServer/RemoteSkins/Treo650.skin")), File.ReadAllText(skins + "Treo650.skin"));
 		Assert.Equal(new FileInfo(Path.Combine(repo, "stubs/SkinServer/RemoteSkins/Treo650.bmp")).Length, new FileInfo(skins + "Treo650.bmp").Length);
 
+		// the updated skin is no longer marked once the download is checked again
+		App.Until(delegate () { return Items(sm)[0] == "\t   Palm Treo 650"; }, "the list checked again");
 		App.Click(sm, "downloadButton");
 		Assert.Contains("You already have the 'Palm Treo 650' Skin", App.Answer("Duplicate Skin", "No"));
 	}
@@ -105,6 +131,22 @@ public class SkinManagerTests : IDisposable
 		Open(new string[] { "ABCD", "XX" });
 		Assert.Contains("The following Device IDs are invalid:\n\tXX", App.Answer("Invalid Application Command", "Yes"));
 		Assert.Equal("Skins are not available for the following Device IDs:\n\t'ABCD'", App.CloseMessage("HandShare SkinManager"));
+	}
+
+	[Fact]
+	public void AListSentWithoutItsLengthIsRead()
+	{
+		WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Server("HTTP/1.0 200 OK\r\n\r\nPalm Zire 72 = 2, Zi72, Zire72.skin\r\n"));
+		Open(null);
+		Assert.Equal(new string[] { "\t   Palm Zire 72" }, Items(sm));
+	}
+
+	[Fact]
+	public void AListCutShortIsReported()
+	{
+		WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Server("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\nConnection: close\r\n\r\nPalm Zire 72 = 2"));
+		Open(null);
+		Assert.Contains("the connection closed after 16 of 1000 bytes", App.CloseMessage("Download Error"));
 	}
 
 	[Fact]

@@ -52,7 +52,7 @@ namespace SkinManager {
                 string path = toks[tokLen];
 
                 int version = 1;
-                if (toks[tokOffset].Length < 4) {
+                if (toks[tokOffset].Length < 4 && tokLen > 0) {
                     try {
                         version = Convert.ToInt32(toks[0], 10);
                         tokOffset++;

@@ -84,7 +84,7 @@ namespace SkinManager
 			this.password=password;
 			this.domain=domain;
 
-			target=Path.GetFullPath(target);
+			this.target=target=Path.GetFullPath(target);
 			tmpTarget=target+".tmp";
 			string parentDir=Path.GetDirectoryName(tmpTarget);
 
@@ -249,7 +249,7 @@ namespace SkinManager
 				size=response.ContentLength;
 				inStream=new BufferedStream(response.GetResponseStream(),BufferSize);
 
-				while(!abort && progress<size)
+				while(!abort && (progress<size || size<0))
 				{
 					if(inStream==null)
 						throw new Exception("unable to get the response stream");
@@ -257,7 +257,12 @@ namespace SkinManager
 					count=inStream.Read(buffer,0,BufferSize);
 
 					if(count==0)
-						break;	// end-of-stream
+					{
+						// end-of-stream: it ends a download of unknown size, and any other too early
+						if(size>=0)
+							throw new Exception("the connection closed after "+progress+" of "+size+" bytes");
+						size=progress;
+					}
 
 					outStream.Write(buffer,0,count);
 					progress+=count;
@@ -270,8 +275,9 @@ namespace SkinManager
 						File.Move(tmpTarget,target);
 					}
 
-					skinManager.Invoke(new SkinManager._DownloadUpdate(skinManager.DownloadUpdate),
-						new object[] { this });
+					if(size>=0)	// the progress is shown once the size is known
+						skinManager.Invoke(new SkinManager._DownloadUpdate(skinManager.DownloadUpdate),
+							new object[] { this });
 				}
 
 				cleanup();

@@ -44,9 +44,8 @@ namespace SkinManager {
             string name, ver;
 
 
-            do {
-                i = id.IndexOf('\t');
-            } while (i >= 0 && desc[idpos-1] == 'e');
+            i = id.IndexOf('\t');
+            string ids = id.Substring(0, i);
 
             id = id.Substring(i + 1);
 
@@ -54,13 +53,7 @@ namespace SkinManager {
             name = id.Substring(i + 1);
             ver = id.Substring(0, i);
 
-            id = id.Substring(0, i);
-
-            i = 0;
-            while (desc[idpos-i-1] == 'e') {
-                i++;
-            }
-            return new Skin(name, i, id.Split(','), file);
+            return new Skin(name, Convert.ToInt32(ver, 10), ids.Split(','), file);
         }
     }
 }

@@ -107,6 +107,8 @@ namespace SkinManager
 		public delegate void _DownloadUpdate(Download dl);
 
 		public delegate void _EmptyDelegate();
+
+		public delegate bool _BoolDelegate();
 		
 
 		///
@@ -142,7 +144,9 @@ namespace SkinManager
 											MessageBoxDefaultButton.Button1);
 
 					if (result != DialogResult.Yes) {
-						Close();
+						try {
+							Invoke(new _EmptyDelegate(Close));
+						} catch (Exception) {}
 						return;
 					}
 				}
@@ -315,6 +319,9 @@ namespace SkinManager
 							int pos = line.IndexOf('=');
 							if (pos > -1) {
 								line = line.Substring(pos + 1).Trim();
+								if (!Path.GetFullPath(SKIN_DIR + line).StartsWith(Path.GetFullPath(SKIN_DIR))) {
+									throw new Exception("'" + line + "' is outside the Skins folder");
+								}
 								Download d = new Download(this, 
 														  TYPE_IMAGE, 
 														  SKIN_SERVER + line, 
@@ -451,11 +458,15 @@ namespace SkinManager
                             finished = true;
                         }
                         if (!finished) {
-						    infoLabel.Text = "Skin Manager has finished downloading the requested Skins.";
+						    try {
+							    BeginInvoke(new _EmptyDelegate(ShowFinished));
+						    } catch (Exception) {}
                         }
 					}					
 				} else {
-					CheckForUpdates();
+					try {
+						BeginInvoke(new _BoolDelegate(CheckForUpdates));
+					} catch (Exception) {}
 				}
 			}
 
@@ -464,6 +475,10 @@ namespace SkinManager
 					Invoke(new _EmptyDelegate(Close));
 				} catch (Exception) {}
 			}
+		}
+
+		private void ShowFinished() {
+			infoLabel.Text = "Skin Manager has finished downloading the requested Skins.";
 		}
 
 		private void ResetProgress() {
@@ -564,7 +579,7 @@ namespace SkinManager
 			foreach (string id in skins.Keys) {
 				Skin existing = (Skin)skins[id];
 				Skin skin = (Skin)skinsByID[id];
-				if (skin != null && skin.Version > existing.Version) {
+				if (skin != null && skin.Version > existing.Version && !skin.Name.StartsWith("*")) {
 					int pos = skinListBox.Items.IndexOf(skin.Name);
 					skinsByName[skin.Name] = null;
 					skin.Name = "* Updated * " + skin.Name.Trim();
@@ -578,7 +593,7 @@ namespace SkinManager
 			if (failedids != null) {
 				foreach (string id in failedids) {
 					Skin skin = (Skin)skinsByID[id];
-					if (skin != null && !skins.ContainsKey(id)) {
+					if (skin != null && !skins.ContainsKey(id) && !skin.Name.StartsWith("*")) {
 						int pos = skinListBox.Items.IndexOf(skin.Name);
 						skinsByName[skin.Name] = null;
 						skin.Name = "* New *" + '\t' + "   " + skin.Name.Trim();
