@@ -122,6 +122,7 @@ namespace Remote
                 serial.DataReceived += new SerialDataReceivedEventHandler(serial_ReceivedEvent);
                 serial.PinChanged += new SerialPinChangedEventHandler(serial_PinChangedEvent);
                 serial.ErrorReceived += new SerialErrorReceivedEventHandler(serial_ErrorEvent);
+                serial_PinChangedEvent(serial, null);   // a device attached before the port opened
                 if (readTimeout > 0)
                 {
                     try
@@ -263,6 +264,14 @@ namespace Remote
                 return;
             }
 
+            if (len > outBuf.Length - 3)
+            {
+                // more than a frame holds: the rest follows in frames of its own
+                Write(buf, off, outBuf.Length - 3);
+                Write(buf, off + outBuf.Length - 3, len - (outBuf.Length - 3));
+                return;
+            }
+
             if (debug)
                 dbg("Enter write > off=" + off + ",len=" + len);
             lock (outBuf)
@@ -271,19 +280,19 @@ namespace Remote
                 outBuf[0] = 0;
                 outBuf[1] = (byte)((len >> 8) & 0xff);
                 outBuf[2] = (byte)(len & 0xff);
-                lock (serial)
+                try
                 {
-                    try
+                    lock (serial)
                     {
                         len += 3;
                         serial.Write(outBuf, 0, len);
                         if (debug)
                             dbg("wrote " + len + " bytes");
                     }
-                    catch (Exception ex)
-                    {
-                        Console.Error.WriteLine(DateTime.Now + ":\n" + ex);
-                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine(DateTime.Now + ":\n" + ex);
                 }
             }
             if (debug)

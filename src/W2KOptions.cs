@@ -224,6 +224,12 @@ namespace Remote
                 try
                 {
                     p = int.Parse(txtPort.Text);
+                    if (p < 1)
+                    {
+                        MessageBox.Show(this, "Invalid port number",
+                                        "DalveVan HandShare");
+                        return;
+                    }
                     if (p > 65535)
                     {
                         MessageBox.Show(this, "Port must be less than 65536",

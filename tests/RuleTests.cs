@@ -32,11 +32,12 @@ public class PacketTests
 	[Fact]
 	public void AResponseParsesItsCommandAndData()
 	{
-		ResponsePacket p = ResponsePacket.Parse(new byte[] { 0, 0, 0, 6, 2, 8, 68, 0, 2, 7 }, 0);
+		ResponsePacket p = ResponsePacket.Parse(new byte[] { 9, 0, 0, 0, 6, 2, 8, 68, 0, 2, 7 }, 1);
 		Assert.Equal(MajorMessageType.ErrorResponse, p.ResponseType);
 		Assert.Equal(MajorMessageType.CommandToHandheld, p.CommandMajorType);
 		Assert.Equal(MinorMessageType.DBList, p.CommandMinorType);
 		Assert.Equal(new byte[] { 2, 7 }, p.Data);
+		Assert.Equal(new byte[] { 0, 0, 0, 6, 2, 8, 68, 0, 2, 7 }, p.toByteArray());
 	}
 
 	[Theory]

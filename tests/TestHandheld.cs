@@ -120,7 +120,7 @@ public class TestScreen
 {
 	/// <summary>Colours of the table entries 0-3, and the 16-bit values that decode to them</summary>
 	public static readonly System.Drawing.Color[] Colors = {
-		System.Drawing.Color.FromArgb(255, 0, 0), System.Drawing.Color.FromArgb(0, 252, 0),
+		System.Drawing.Color.FromArgb(255, 0, 0), System.Drawing.Color.FromArgb(0, 255, 0),
 		System.Drawing.Color.FromArgb(0, 0, 255), System.Drawing.Color.FromArgb(0, 0, 0) };
 	static readonly int[] Rgb565 = { 0xF800, 0x07E0, 0x001F, 0x0000 };
 

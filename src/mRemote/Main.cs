@@ -61,6 +61,7 @@ namespace Remote
         private static net network;
         private static bool exiting = false;
         private static IAsyncResult loadRes = null;
+        private static readonly object loadLock = new object();
         #endregion
 
         #region accessors
@@ -318,7 +319,7 @@ namespace Remote
         {
             Point cursorOffset = new Point(0, 0);
             RemoteForm saveForm = curForm;
-            lock (curForm)
+            lock (loadLock)
             {
                 if (loadRes != null)
                 {

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.IO;
 using System.Text;
+using System.Runtime.CompilerServices;
 
 namespace Remote
 {
@@ -339,7 +340,7 @@ namespace Remote
 			}
 
 			i = columns * k;
-			size = of + i * 4;
+			size = 26 + i * 4;
 			storeint32L(x,2,(uint)size);
 
 			off += of;
@@ -542,7 +543,7 @@ namespace Remote
 			// next 6 bits are green
 			g = (byte)((c2 & 0x07) << 5);
 			g = (byte) (g | (byte) ((c1 & 0xe0) >> 3));
-			if (g == 0xf8) g = 0xff;
+			if (g == 0xfc) g = 0xff;
 		}
 		private void read() {
 			byte[] buf=new byte[650000];
@@ -910,7 +911,7 @@ namespace Remote
 						over = osMajor>4;
 					}
 					off = 0;
-					if (debug) writeFile("Debug/decompressed"+imageCount+".dat",b,off,len-off);
+					if (debug) writeFile("Debug/decompressed"+imageCount+".dat",ibuf,off,len-off);
 					ibuf[off+1]=0x4d;
 				}
 				else {
@@ -1124,6 +1125,7 @@ namespace Remote
 			try { Thread.Sleep(100); }
 			catch (Exception) {}
 		}
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void setDebug(bool on) {
 			if (on!=debug) {
 				if (on) {
@@ -1212,6 +1214,7 @@ namespace Remote
 							acceptSocket.Listen(1);
 						}
 						catch (Exception e) {
+							if (acceptSocket!=null) acceptSocket.Close();
 							acceptSocket=null;
 							if (!abort) {
 								if (RemoteMain.ShowRetryCancel("Error listening on TCP port "+port+": "+e.Message+"\nPress 'Retry' to try again or 'Cancel' to exit DalveVan HandShare",null)) continue;
@@ -1260,6 +1263,7 @@ namespace Remote
 #endregion
 	#region Debug Stuff
 		private StreamWriter dbgOut=null;
+		[MethodImpl(MethodImplOptions.Synchronized)]	// with setDebug, which closes dbgOut
 		public void dbg(string s) {
 			if (debug) {
 				s=DateTime.Now+": "+s;

@@ -71,7 +71,7 @@ namespace Remote{
             this.reserved = new byte[RESERVED_LENGTH];
             this.data = new byte[dataLength];
 
-            length = (8 + dataLength);
+            length = (4 + dataLength);
             
         }
 
@@ -137,10 +137,10 @@ namespace Remote{
             
 
             uint plen = net.makeint32B(b, (int)off);
-            if ((ulong)plen + 4 > (ulong)b.LongLength) {
+            if ((ulong)off + plen + 4 > (ulong)b.LongLength) {
                 throw new ArgumentException("packet length '" + plen + "' exceeds buffer length '" + b.LongLength + "'");
             }
-            plen += 4;
+            plen += off + 4;    // the packet's end in b
             off += 4;
             MajorMessageType resType = net.GetMajorType(b[off++]);
             MajorMessageType cmdMajor = net.GetMajorType(b[off++]);
