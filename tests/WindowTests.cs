@@ -51,8 +51,11 @@ public class WindowTests
 	[Fact]
 	public void RotatingTurnsTheScreenAndTheTapPoints()
 	{
-		TestHandheld h = ConnectWithScreen();
+		TestHandheld h = App.Connect();
 		SkinForm f = (SkinForm) App.Form;
+		// turned before the first screen, and back
+		App.UI(delegate () { f.setOrientation(OrientationType.South); f.setOrientation(OrientationType.North); });
+		App.Screen(h, TestScreen.Make(160, 160, 8, false, TestScreen.Units(160, 160, 8, delegate (int x, int y) { return x < 80 ? 0 : 1; })));
 		App.Call(f, "rotateItem_Click", App.Get<MenuItem>(f, "rotRightItem"), EventArgs.Empty);
 		Bitmap shown = null;
 		App.UI(delegate () { shown = new Bitmap(App.Get<PictureBox>(f, "screen").Image); });
@@ -117,7 +120,10 @@ public class WindowTests
 	[Fact]
 	public void AnnotationDrawsOnTheScreenWithoutTapping()
 	{
+		App.Disconnect(ConnectWithScreen());
 		TestHandheld h = ConnectWithScreen();
+		// the skin window's drawing area is made anew on the next connection of the same screen size
+		Assert.NotNull(App.Get<Image>(App.Form, "image"));
 		App.UI(delegate () { RemoteMain.PresentationMode = true; });
 		Backdrop b = RemoteMain.Backdrop;
 		DrawingToolbar toolbar = App.Get<DrawingToolbar>(b, "toolbar");
@@ -185,8 +191,9 @@ public class WindowTests
 		Form stats = App.Window("DalveVan HandShare - Statistics");
 		App.Screen(h, TestScreen.Make(160, 160, 8, false, new byte[160 * 160]));
 		int rows = 0;
+		RemoteMain.updateStats(1280, 1024, 8, 1000, 500);
 		stats.Invoke(new MethodInvoker(delegate () { rows = App.Get<System.Data.DataTable>(stats, "statsTable").Rows.Count; }));
-		Assert.Equal(1, rows);
+		Assert.Equal(2, rows);
 		App.Close(stats);
 
 		App.BeginUI(delegate () { RemoteMain.showAbout(); });

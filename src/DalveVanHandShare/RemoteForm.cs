@@ -113,6 +113,7 @@ namespace Remote
 		protected string savePath;
 
 		private static Bitmap logo = null;
+		private static Cursor penCursor = null;
 
 		// for taps (setting a delay so you can tap the screen to point)
 		protected bool ignoreClick = false;
@@ -401,8 +402,11 @@ namespace Remote
 
 				Directory.CreateDirectory(recordDir);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				recording = false;
+				RemoteMain.ShowError("Unable to start recording:\n" + e.Message);
+				return;
 			}
 			
 			recStartItem.Enabled = false;
@@ -434,7 +438,7 @@ namespace Remote
 
 		public virtual void setOrientation(OrientationType orient)
 		{
-			if (bitmap == null)
+			if (bitmap == null && screen.Image != null)
 			{
 				int current = (int) orientation;
 				int temp = (int) orient;
@@ -505,7 +509,9 @@ namespace Remote
 					newY = (newY * scrSize.Width) / newX;
 					newX = scrSize.Width;
 				}
+				Bitmap loaded = logo;
 				logo = new Bitmap(logo, newX, newY);
+				loaded.Dispose();
 				
 				// avoid whitespace around image
 				screen.BackColor = Color.White;
@@ -672,13 +678,14 @@ namespace Remote
 				{
 					lock (commandSet)
 					{
+						if (commandSet.Count == 0) break;	// another sender took the last one
 						temp = (CommandPacket) commandSet.Dequeue();
 					}
 					send(temp);
 					if(temp.MinorType == MinorMessageType.KeyList)
 					{
 						needAck.inc();
-						updateCursor();
+						BeginInvoke(new MethodInvoker(updateCursor));
 						try
 						{
 							Monitor.Wait(needAck);
@@ -703,7 +710,7 @@ namespace Remote
 				needAck.dec();
 				if(!needAck.Locked)
 				{
-					updateCursor();
+					BeginInvoke(new MethodInvoker(updateCursor));
 				}
 				Monitor.Pulse(needAck);
 			}
@@ -854,7 +861,7 @@ namespace Remote
 		{
 			byte[] b = Encoding.UTF8.GetBytes(message);
 			// arbitrary choice (for now)
-			int tempLen = Math.Min(message.Length, 46);
+			int tempLen = Math.Min(b.Length, 46);
 			CommandToHandheldPacket toSend = new CommandToHandheldPacket(MinorMessageType.Display);
 			toSend.SetDataValue(0, (byte) tempLen);
 			toSend.SetDataValues(b, 0, (uint) tempLen, 1);
@@ -977,7 +984,7 @@ namespace Remote
 					h = temp;
 				}
 
-				if (((h != prevH) || (w != prevW))
+				if (((h != prevH) || (w != prevW)) || (image == null)
 					|| (RemoteMain.garminHandling && ((realW != prevW) || (realH != prevH))))
 				{
 					prevH = (int) h;
@@ -1002,7 +1009,9 @@ namespace Remote
 					{
 						newBmp.RotateFlip(getRotation(orientation));
 					}
+					Image oldImage = screen.Image;
 					screen.Image = newBmp;
+					if (oldImage != null) oldImage.Dispose();
 				}
 				catch (Exception e)
 				{
@@ -1704,7 +1713,8 @@ namespace Remote
 			}
 			else if(drawMode)
 			{
-				updateCursor(this, new Cursor(GetType(), "Pen.cur"), true);
+				if (penCursor == null) penCursor = new Cursor(GetType(), "Pen.cur");
+				updateCursor(this, penCursor, true);
 			}
 			else if (screenUpdated && !needAck.Locked)
 			{

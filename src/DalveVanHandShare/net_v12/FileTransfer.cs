@@ -202,12 +202,12 @@ namespace Remote
 			{
 				System.Console.WriteLine(msg);
 				MessageBox.Show((IWin32Window)this, msg, "Transfer Error");
-				this.transferComplete("error");
 			}
 			else
 			{
 				RemoteMain.ShowError(msg);
 			}
+			this.transferComplete("error");
 		}
 
 		public void transferData(uint len)
@@ -360,6 +360,7 @@ namespace Remote
 				this.transferTable.AcceptChanges();
 				this.fileCount = 0;
 				this.curName = null;
+				if (this.curFile != null) this.curFile.Close();
 				this.curFile = null;
 				this.curIndex = 0;
 				this.curSent = 0;
@@ -408,7 +409,7 @@ namespace Remote
 			try
 			{
 				info = new FileInfo(f);
-				if (info.Length <= 80)
+				if (info.Length < 80)
 				{
 					return false;
 				}
@@ -438,7 +439,7 @@ namespace Remote
 				tmpi = this.readUInt16(inData, index, out db.recordList.firstEntry);
 
 				// resource database exception
-				if ((new String(db.type)).Equals("pqa") && (new String(db.creator)).Equals("clpr"))
+				if ((new String(db.type)).TrimEnd('\0').Equals("pqa") && (new String(db.creator)).Equals("clpr"))
 				{
 					return true;
 				}
@@ -839,6 +840,7 @@ namespace Remote
 		{
 			if (e.Data.GetDataPresent(DataFormats.FileDrop) && RemoteMain.isConnected())
 			{
+			    this.addTransfers((string[])e.Data.GetData(DataFormats.FileDrop));
 			    this.updateButtons();
 			}
 		}

@@ -199,7 +199,7 @@ namespace Remote
 			// colResolution
 			// 
 			this.colResolution.ColumnName = "Resolution";
-			this.colResolution.MaxLength = 8;
+			this.colResolution.MaxLength = 11;
 			// 
 			// colBitDepth
 			// 
