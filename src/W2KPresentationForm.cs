@@ -101,8 +101,10 @@ namespace Remote
 			{
 				Image img = image;
                 image = new Bitmap(r.Width, r.Height);
+				graphics.Dispose();
 				graphics = Graphics.FromImage(image);
 				graphics.DrawImage(img, 0, 0, r.Width, r.Height);
+				img.Dispose();
 			}
 		}
 

@@ -89,6 +89,52 @@ public class SkinFileTests
 		Assert.Equal(new string[] { "Zi71", "Zi72" }, s.DeviceIDs);
 		Assert.Equal(ElementType.CUSTOM, s.Elements[1].Type);
 		Assert.Equal(0x201, s.Elements[1].CustomCode);
+		Assert.Equal(0x201, ((SkinElement) s.Elements[1].Clone()).CustomCode);
+	}
+
+	[Fact]
+	public void ABrokenSkinInASubfolderIsReported()
+	{
+		string dir = Path.Combine(Skins.DIR, "Broken");
+		Directory.CreateDirectory(dir);
+		File.WriteAllText(Path.Combine(dir, "broken.skin"), "Name = A\nName = B\n");
+		try
+		{
+			Assert.Contains(Path.Combine(dir, "broken.skin"), Skins.loadSkins());
+		}
+		finally
+		{
+			Directory.Delete(dir, true);
+			Skins.loadSkins();
+		}
+	}
+
+	[Fact]
+	public void TheWindowRegionCoversTheSkinsVisiblePixels()
+	{
+		FieldInfo path = typeof(SkinForm).GetField("gpath", BindingFlags.NonPublic | BindingFlags.Static);
+		object shown = path.GetValue(null);
+		path.SetValue(null, null);
+		try
+		{
+			using (Bitmap b = new Bitmap(8, 2))
+			{
+				using (Graphics g = Graphics.FromImage(b))
+					g.Clear(Color.White);
+				b.SetPixel(2, 0, Color.Black);
+				b.SetPixel(3, 0, Color.Black);
+				b.SetPixel(5, 1, Color.Black);
+				typeof(SkinForm).GetMethod("CreateFormRegion", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { b });
+			}
+			using (Region region = new Region((System.Drawing.Drawing2D.GraphicsPath) path.GetValue(null)))
+				for (int y = 0; y < 2; y++)
+					for (int x = 0; x < 8; x++)
+						Assert.Equal((y == 0 && (x == 2 || x == 3)) || (y == 1 && x == 5), region.IsVisible(x, y));
+		}
+		finally
+		{
+			path.SetValue(null, shown);
+		}
 	}
 
 	[Theory]

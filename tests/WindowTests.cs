@@ -113,6 +113,12 @@ public class WindowTests
 		Backdrop next = null;
 		App.UI(delegate () { next = new Backdrop(); });
 		Assert.Equal(BorderMode.None, next.Border);
+		App.UI(delegate () { next.Dispose(); });
+		// a saved background image that is gone leaves the colour
+		IniFile.WriteValue("HandShare.ini", "presentation", "image", "Moved.bmp");
+		IniFile.WriteValue("HandShare.ini", "presentation", "state", "Image");
+		App.UI(delegate () { next = new Backdrop(); });
+		IniFile.WriteValue("HandShare.ini", "presentation", "state", "Color");
 		App.UI(delegate () { next.Dispose(); RemoteMain.Backdrop.Border = BorderMode.Standard; });
 		App.Disconnect(h);
 	}

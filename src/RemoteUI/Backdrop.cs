@@ -167,6 +167,7 @@ namespace Remote
                 if (borderMode == BorderMode.Skin)
                 {
                     scaleItem.Visible = false;
+                    if (otherScaleMenu != null) menu.MenuItems.Remove (otherScaleMenu);
                     otherScaleMenu = ((SkinForm) screen).GetScaleMenu();
                     menu.MenuItems.Add (scaleItem.Index, otherScaleMenu);
                 }
@@ -1034,10 +1035,18 @@ namespace Remote
             }
             url = ini.ReadValue(INI_KEY, "url", "");
             line = ini.ReadValue(INI_KEY, "state", BackgroundState.Color.ToString());
-            updateBackground(
-                line.ToLower().Equals(BackgroundState.Image.ToString().ToLower()),
-                line.ToLower().Equals(BackgroundState.URL.ToString().ToLower())
-                    );
+            try
+            {
+                updateBackground(
+                    line.ToLower().Equals(BackgroundState.Image.ToString().ToLower()),
+                    line.ToLower().Equals(BackgroundState.URL.ToString().ToLower())
+                        );
+            }
+            catch (Exception)
+            {
+                // the saved background image cannot be loaded: the colour stays
+                updateBackground(false, false);
+            }
         }
 
         public void saveSettings()

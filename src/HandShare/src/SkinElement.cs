@@ -106,7 +106,9 @@ namespace Remote
 		
 		public Object Clone()
 		{
-			return new SkinElement(name, etype, ftype, bounds);
+			SkinElement e = new SkinElement(name, etype, ftype, bounds);
+			e.customCode = customCode;
+			return e;
 		}
 		
 		// - Private fields --------------------------------------------------------

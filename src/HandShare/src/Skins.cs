@@ -125,7 +125,7 @@ namespace Remote
 			int nb = skin.GetImageCount();
 			for (int i = 0; i < nb; i++)
 			{
-				s = skin.GetImage(i + 1).Size;
+				using (Bitmap b = skin.GetImage(i + 1)) s = b.Size;
 				if ((s.Width - r.Width > s.Width * 0.05) || 
 					(s.Height - r.Height > s.Height * 0.05))
 					return i;
@@ -209,7 +209,7 @@ namespace Remote
 				for (int i = 0; i < dir.Length; i++)
 				{
 					if (!dir[i].Trim().StartsWith("("))
-						loadSkins(dir[i] + System.IO.Path.DirectorySeparatorChar);
+						files.AddRange(loadSkins(dir[i] + System.IO.Path.DirectorySeparatorChar));
 				}
 			}
 			catch (Exception e)

@@ -693,6 +693,8 @@ namespace Remote
       float x = e.Bounds.X + 14;
       float y = e.Bounds.Y + 3;
       e.Graphics.DrawString(mi.Text, font, sb, x, y);
+      sb.Dispose();
+      if (mi == curSkinItem) font.Dispose();
       e.DrawFocusRectangle();
     }
 
@@ -703,6 +705,7 @@ namespace Remote
       if (mi == curSkinItem)
         font = new Font(font, FontStyle.Bold);
       SizeF size = e.Graphics.MeasureString(mi.Text, font);
+      if (mi == curSkinItem) font.Dispose();
       e.ItemHeight = (int)size.Height + 6;
       e.ItemWidth = (int)size.Width;
     }
@@ -975,13 +978,14 @@ namespace Remote
       uint* scanMem = (uint*)bmData.Scan0.ToPointer();
 
       // Create GraphicsPath for the whole window
+      if (gpath != null) gpath.Dispose();
       gpath = new GraphicsPath();
       byte* startOfLine;
       int x, xx;
       for (int y = 0; y < h; y++)
       {
         startOfLine = (byte*)scanMem;
-        for (x = 0; x < w; x++)
+        for (x = 0; x < w; )
         {
           if (*scanMem != pixel)
           {
@@ -990,7 +994,7 @@ namespace Remote
             for (scanMem++; xx < w && *scanMem != pixel; xx++, scanMem++)
             { }
             // add a one pixel high rectangle for this run of visible pixels
-            gpath.AddRectangle(new Rectangle(x, y, xx - x -1, 1));
+            gpath.AddRectangle(new Rectangle(x, y, xx - x, 1));
             x = xx;
           }
           x++;
