@@ -12,8 +12,14 @@ public class WindowTests
 	static TestHandheld ConnectWithScreen()
 	{
 		TestHandheld h = App.Connect();
-		App.Screen(h, TestScreen.Make(160, 160, 8, false, TestScreen.Units(160, 160, 8, delegate (int x, int y) { return x < 80 ? 0 : 1; })));
+		SendScreen(h);
 		return h;
+	}
+
+	/// <summary>A 160x160 screen, colour 0 on the left half and 1 on the right</summary>
+	static void SendScreen(TestHandheld h)
+	{
+		App.Screen(h, TestScreen.Make(160, 160, 8, false, TestScreen.Units(160, 160, 8, delegate (int x, int y) { return x < 80 ? 0 : 1; })));
 	}
 
 	[Theory]
@@ -55,7 +61,7 @@ public class WindowTests
 		SkinForm f = (SkinForm) App.Form;
 		// turned before the first screen, and back
 		App.UI(delegate () { f.setOrientation(OrientationType.South); f.setOrientation(OrientationType.North); });
-		App.Screen(h, TestScreen.Make(160, 160, 8, false, TestScreen.Units(160, 160, 8, delegate (int x, int y) { return x < 80 ? 0 : 1; })));
+		SendScreen(h);
 		App.Call(f, "rotateItem_Click", App.Get<MenuItem>(f, "rotRightItem"), EventArgs.Empty);
 		Bitmap shown = null;
 		App.UI(delegate () { shown = new Bitmap(App.Get<PictureBox>(f, "screen").Image); });

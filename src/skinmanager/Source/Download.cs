@@ -258,7 +258,7 @@ namespace SkinManager
 
 					if(count==0)
 					{
-						// end-of-stream: it ends a download of unknown size, and any other too early
+						// end-of-stream: the end of a download of unknown size, else the connection closed too early
 						if(size>=0)
 							throw new Exception("the connection closed after "+progress+" of "+size+" bytes");
 						size=progress;
