@@ -4,7 +4,7 @@
  * loopback socket: it listens on 127.0.0.1 at the port in the environment
  * variable HANDSHARE_USB_PORT (6869 when unset).  Mono loads it as
  * libHandShareUSB.so for [DllImport("HandShareUSB.dll")].
- * Only the functions that src/HandShareServicesWindows/USB.cs calls are here.
+ * Only the functions that src/Remote/USB.cs calls are here.
  */
 #include <errno.h>
 #include <stdlib.h>
