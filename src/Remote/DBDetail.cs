@@ -30,7 +30,7 @@ namespace Remote
 		private RemoteForm form;
 		private DBSListItem dbi;
 		private DBSList parent;
-		private System.Windows.Forms.TabControl tabPage3x;
+		private System.Windows.Forms.TabControl tabControl;
 		private System.Windows.Forms.TabPage tabPage1;
 		private System.Windows.Forms.TabPage tabPage2;
 		private System.Windows.Forms.TabPage tabPage3;
@@ -142,7 +142,7 @@ namespace Remote
 			this.txtType = new System.Windows.Forms.TextBox();
 			this.label4 = new System.Windows.Forms.Label();
 			this.lblSize = new System.Windows.Forms.Label();
-			this.tabPage3x = new System.Windows.Forms.TabControl();
+			this.tabControl = new System.Windows.Forms.TabControl();
 			this.tabPage1 = new System.Windows.Forms.TabPage();
 			this.tabPage2 = new System.Windows.Forms.TabPage();
 			this.chkRecycle = new System.Windows.Forms.CheckBox();
@@ -156,7 +156,7 @@ namespace Remote
 			this.label5 = new System.Windows.Forms.Label();
 			this.btnUpdate = new System.Windows.Forms.Button();
 			this.btnDelete = new System.Windows.Forms.Button();
-			this.tabPage3x.SuspendLayout();
+			this.tabControl.SuspendLayout();
 			this.tabPage1.SuspendLayout();
 			this.tabPage2.SuspendLayout();
 			this.tabPage3.SuspendLayout();
@@ -340,16 +340,16 @@ namespace Remote
 			this.lblSize.Size = new System.Drawing.Size(192, 20);
 			this.lblSize.TabIndex = 9;
 			// 
-			// tabPage3x
+			// tabControl
 			// 
-			this.tabPage3x.Controls.Add(this.tabPage1);
-			this.tabPage3x.Controls.Add(this.tabPage2);
-			this.tabPage3x.Controls.Add(this.tabPage3);
-			this.tabPage3x.Location = new System.Drawing.Point(8, 8);
-			this.tabPage3x.Name = "tabPage3x";
-			this.tabPage3x.SelectedIndex = 0;
-			this.tabPage3x.Size = new System.Drawing.Size(272, 200);
-			this.tabPage3x.TabIndex = 10;
+			this.tabControl.Controls.Add(this.tabPage1);
+			this.tabControl.Controls.Add(this.tabPage2);
+			this.tabControl.Controls.Add(this.tabPage3);
+			this.tabControl.Location = new System.Drawing.Point(8, 8);
+			this.tabControl.Name = "tabControl";
+			this.tabControl.SelectedIndex = 0;
+			this.tabControl.Size = new System.Drawing.Size(272, 200);
+			this.tabControl.TabIndex = 10;
 			// 
 			// tabPage1
 			// 
@@ -492,14 +492,14 @@ namespace Remote
 			this.ClientSize = new System.Drawing.Size(314, 263);
 			this.Controls.Add(this.btnDelete);
 			this.Controls.Add(this.btnUpdate);
-			this.Controls.Add(this.tabPage3x);
+			this.Controls.Add(this.tabControl);
 			this.Controls.Add(this.btnDone);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
 			this.MaximizeBox = false;
 			this.Name = "DBDetail";
 			this.ShowInTaskbar = false;
 			this.Text = "Database Detail";
-			this.tabPage3x.ResumeLayout(false);
+			this.tabControl.ResumeLayout(false);
 			this.tabPage1.ResumeLayout(false);
 			this.tabPage2.ResumeLayout(false);
 			this.tabPage3.ResumeLayout(false);

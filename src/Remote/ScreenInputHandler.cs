@@ -164,8 +164,6 @@ namespace Remote
 		public void MouseClick(int x, int y)
 		{
             Point p;
-            Size s = form.GetInputSize();
-            int w = s.Width, h = s.Height;
 
             p=new Point(x,y);
             form.toDeviceCoordinates(ref p, form.GetScale());
@@ -181,8 +179,6 @@ namespace Remote
 		public void MouseDown(int x, int y)
 		{
             Point p;
-            Size s = form.GetInputSize();
-            int w = s.Width, h = s.Height;
 
             p=new Point(x,y);
             form.toDeviceCoordinates(ref p, form.GetScale());

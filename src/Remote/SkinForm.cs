@@ -10,7 +10,7 @@ using Microsoft.Win32;
 
 namespace Remote
 {
-  public partial class SkinForm : RemoteForm
+  public class SkinForm : RemoteForm
   {
     class SkinMenuItem : MenuItem
     {
@@ -200,7 +200,7 @@ namespace Remote
       Control c;
       // handler
       EventHandler pressHandler = new EventHandler(buttonPress);
-      EventHandler clickHandler = new EventHandler(buttonPress2);
+      EventHandler doubleClickHandler = new EventHandler(buttonDoubleClick);
       MouseEventHandler mouseDownHandler = new MouseEventHandler(drawStart);
       MouseEventHandler mouseMoveHandler = new MouseEventHandler(drawLine);
       MouseEventHandler mouseUpHandler = new MouseEventHandler(drawEnd);
@@ -212,7 +212,7 @@ namespace Remote
       this.landscape = landscape;
       SuspendLayout();
 
-      // add scalin menu
+      // add scaling menu
       int maxScale = Math.Max(1, Skins.getMaxScale(skin));
       if (scale > maxScale) scale = maxScale;
       int scaleCount = scalesItem.MenuItems.Count;
@@ -279,7 +279,7 @@ namespace Remote
             {
               c = new SkinButton(elements[ii], scale, bmp);
               c.Click += pressHandler;
-              c.DoubleClick += clickHandler;
+              c.DoubleClick += doubleClickHandler;
               updateTip(c);
             }
             c.MouseDown += mouseDownHandler;
@@ -717,7 +717,7 @@ namespace Remote
       sendKey(c);
     }
 
-    private void buttonPress2(object sender, EventArgs e)
+    private void buttonDoubleClick(object sender, EventArgs e)
     {
       buttonPress(sender, e);
     }

@@ -145,7 +145,7 @@ namespace Remote
 			Dispose();
 		}
 
-		public void closex()
+		public void closeWindow()
 		{
 			try
 			{

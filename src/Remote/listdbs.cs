@@ -157,7 +157,7 @@ namespace Remote
 			Dispose();
 		}
 
-		public void closex()
+		public void closeWindow()
 		{
 			try
 			{

@@ -12,7 +12,7 @@ namespace Remote
 	/// This class implements the network connection and interface between the remote
 	/// control and handheld device.
 	/// </summary>
-	public partial class net
+	public class net
 	{
 #region constants
 		public const byte PROTOCOL_VERSION=3;		// set this to increment the network protocol
