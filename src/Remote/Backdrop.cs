@@ -81,7 +81,7 @@ namespace Remote
         private string url = "";
         private string imagePath = "";
         private ImageLayout layout = ImageLayout.Standard;        
-        private int scale = 100;
+        private int scale = DEF_SCALE;
         private MenuItem borderStandardItem;
         private MenuItem menuItem7;        
         private System.ComponentModel.Container components = null;
@@ -291,10 +291,10 @@ namespace Remote
                 {
                     state = BackgroundState.URL;
                     browser.Size = this.Size;
-                    object fake = 0;
-                    object fake2 = "";
+                    object flags = 0;
+                    object empty = "";
                     Cursor = Cursors.WaitCursor;
-                    browser.Navigate(url, ref fake, ref fake2, ref fake2, ref fake2);
+                    browser.Navigate(url, ref flags, ref empty, ref empty, ref empty);
                     browser.Visible = true;
                     Cursor = Cursors.Default;
                 }

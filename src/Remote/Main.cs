@@ -7,7 +7,7 @@ using System.Security;
 
 namespace Remote
 {
-    public partial class RemoteMain
+    public class RemoteMain
     {
         public static String RESELLER = "www.PrideDex.com";
         internal static String Company = "Unknown";
@@ -150,7 +150,7 @@ namespace Remote
         #region delegation wrappers
         public static bool checkVersion(byte devVersion)
         {
-            byte myVersion = 3;
+            byte myVersion = net.PROTOCOL_VERSION;
             String extra = "DalveVan HandShare PC version " + myVersion + " does not match Handheld version " + devVersion + ".\n";
             if (myVersion < devVersion)
             {
@@ -317,7 +317,7 @@ namespace Remote
 
         public static void loadBitmap(uint x, uint y, uint w, uint h, byte bd, System.IO.MemoryStream ms, bool overlay, bool close)
         {
-            Point cursorOffset = new Point(0, 0);
+            Point location = new Point(0, 0);
             RemoteForm saveForm = curForm;
             lock (loadLock)
             {
@@ -440,10 +440,10 @@ namespace Remote
                         saveForm = pickForm(w, h);
                         if (curForm != saveForm)
                         {
-                            cursorOffset = curForm.Location;
+                            location = curForm.Location;
                             curForm.BeginInvoke(new RemoteForm.visibleDelegate(curForm.RemoteVisible), false);
                             curForm = saveForm;
-                            curForm.Location = cursorOffset;
+                            curForm.Location = location;
                             curForm.BeginInvoke(new RemoteForm.visibleDelegate(curForm.RemoteVisible), true);
                         }
                     }
@@ -858,9 +858,7 @@ namespace Remote
                 presForm = new PresentationForm(network);
                 backdrop = new Backdrop();
 
-                {
-                    network.start();
-                }
+                network.start();
             }
             catch (SecurityException e) {
                 ShowError("This program should be run from a local hard disk");
@@ -964,7 +962,7 @@ namespace Remote
             {
                 title = APPNAME + " - " + title;
             }
-            return DialogResult.Retry == (DialogResult)MessageBox.Show(RemoteMain.curForm, message, title,
+            return DialogResult.Retry == MessageBox.Show(RemoteMain.curForm, message, title,
                 MessageBoxButtons.RetryCancel, MessageBoxIcon.Error);
         }
 

@@ -230,7 +230,7 @@ namespace Remote
                                         "DalveVan HandShare");
                         return;
                     }
-                    if (p > 65535)
+                    if (p > System.Net.IPEndPoint.MaxPort)
                     {
                         MessageBox.Show(this, "Port must be less than 65536",
                                         "DalveVan HandShare");

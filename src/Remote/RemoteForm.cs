@@ -297,9 +297,9 @@ namespace Remote
 					
 			EventHandler compressionHandler = new EventHandler(compItem_Click);
 			comp8_2Item = new MenuItem("8-Bit to 2-Bit", compressionHandler);
-			comp8_2Item.Checked = ((RemoteMain.Compression & 1) != 0);
+			comp8_2Item.Checked = ((RemoteMain.Compression & RemoteMain.COMPRESS_8_2) != 0);
 			comp16_2Item = new MenuItem("16-Bit to 2-Bit", compressionHandler);
-			comp16_2Item.Checked = ((RemoteMain.Compression & 2) != 0);
+			comp16_2Item.Checked = ((RemoteMain.Compression & RemoteMain.COMPRESS_16_2) != 0);
 			compItem = new MenuItem("Color Compression");
 			compItem.MenuItems.Add(comp8_2Item);
 			compItem.MenuItems.Add(comp16_2Item);
@@ -538,15 +538,15 @@ namespace Remote
 			updateCursor();
 
 			if ((dbList != null)&&(!dbList.IsDisposed)) {
-				dbList.closex();
+				dbList.closeWindow();
 				dbList = null;
 			}
 			if ((deviceInfo != null) && !deviceInfo.IsDisposed) {
-				deviceInfo.closex();
+				deviceInfo.closeWindow();
 				deviceInfo = null;
 			}
 			if ((syncInfo != null) && !syncInfo.IsDisposed) {
-				syncInfo.closex();
+				syncInfo.closeWindow();
 				syncInfo = null;
 			}
 
@@ -597,20 +597,18 @@ namespace Remote
 
 		public void sendKey(char key)
 		{
-			int minor = 0x7a;
 			byte[] data = new byte [ 1 ];
 			data[0] = (byte) key;
-			send(new CommandToHandheldPacket((MinorMessageType)minor, data));
+			send(new CommandToHandheldPacket(MinorMessageType.Key, data));
 		}
 
 		public void sendVKey(byte k1, byte k2)
 		{
-			int minor = 0x56;
 			byte [] data;
 			data = new byte [ 2 ];
 			data[0] = k1;
 			data[1] = k2;
-			sendAndWait(new CommandToHandheldPacket((MinorMessageType) minor, data));
+			sendAndWait(new CommandToHandheldPacket(MinorMessageType.VKey, data));
 		}
 
 		public void sendVKey(int k)
@@ -861,7 +859,7 @@ namespace Remote
 		{
 			byte[] b = Encoding.UTF8.GetBytes(message);
 			// arbitrary choice (for now)
-			int tempLen = Math.Min(b.Length, 46);
+			int tempLen = Math.Min(b.Length, RemoteMain.MAX_MESSAGE_LENGTH);
 			CommandToHandheldPacket toSend = new CommandToHandheldPacket(MinorMessageType.Display);
 			toSend.SetDataValue(0, (byte) tempLen);
 			toSend.SetDataValues(b, 0, (uint) tempLen, 1);
@@ -1289,7 +1287,7 @@ namespace Remote
 		protected void rotateItem_Click(object sender, EventArgs e)
 		{
 			int next = (int) orientation;
-			int size = 4;
+			int size = (int) OrientationType.COUNT;
 
 			//set location
 			if (sender == rotLeftItem)
@@ -1313,10 +1311,10 @@ namespace Remote
 			MenuItem item = (MenuItem) sender;
 			byte b = 0;
 			if (item == comp8_2Item) {
-				b = 1;
+				b = RemoteMain.COMPRESS_8_2;
 			}
 			else if (item == comp16_2Item) {
-				b = 2;
+				b = RemoteMain.COMPRESS_16_2;
 			}
 
 			if (item.Checked) {

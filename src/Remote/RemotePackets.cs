@@ -115,7 +115,7 @@ namespace Remote{
         }
 
         public void SetReservedValues(byte[] src, uint srcOffset){
-            Array.Copy(src, srcOffset, reserved, 0, 1);
+            Array.Copy(src, srcOffset, reserved, 0, RESERVED_LENGTH);
         }
 
         public byte[] toByteArray() {

@@ -12,7 +12,7 @@ namespace Remote
 		public Skin()
 		{
 			pImages = new ArrayList();
-			pElements = new ArrayList(84);
+			pElements = new ArrayList((int) ElementType.COUNT);
 		}
 		
 		public String CompanyID

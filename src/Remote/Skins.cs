@@ -55,7 +55,7 @@ namespace Remote
 			if (skins == null || device == null)
 				return new Skin[0];
 			else
-				return Skins.getSkins(company.ToLower() + ":" + device);
+				return Skins.getSkins(company.ToLower() + DELIM + device);
 		}
 		
 		public static Skin getGenericSkin(uint w, uint h, bool kb)
@@ -188,7 +188,7 @@ namespace Remote
 						string[] ids = skin.DeviceIDs;
 						for (int j = 0; j < ids.Length; j++)
 						{
-							string key = company + ":" + ids[j];
+							string key = company + DELIM + ids[j];
 							ArrayList ar = (ArrayList)skins[key];
 							if (ar == null)
 							{
@@ -312,10 +312,10 @@ namespace Remote
 						if (values.Length != 3)
 							throw new Exception("illegal color attribute: # of values not equal 3");
 						
-						int r_ = parseInt(values[0]);
-						int g_ = parseInt(values[1]);
-						int b_ = parseInt(values[2]);
-						Color c = Color.FromArgb(r_, g_, b_);
+						int red = parseInt(values[0]);
+						int green = parseInt(values[1]);
+						int blue = parseInt(values[2]);
+						Color c = Color.FromArgb(red, green, blue);
 						
 						if (header.StartsWith("Background"))
 							skin.BackgroundColor = c;
@@ -341,7 +341,7 @@ namespace Remote
 					else if (header.StartsWith("Element"))
 					{
 						int code = 0;
-						Rectangle r2 = Rectangle.Empty;
+						Rectangle bounds = Rectangle.Empty;
 						
 						if (values.Length < 5 || values.Length > 7)
 							throw new Exception("illegal element attribute: # of values not in range [5,6]");
@@ -350,22 +350,22 @@ namespace Remote
 						if (values[values.Length - 1].StartsWith("0x"))
 							code = parseInt(values[values.Length - 1]);
 						
-						r2.X      = parseInt(values[1]);
-						r2.Y      = parseInt(values[2]);
-						r2.Width  = parseInt(values[3]);
-						r2.Height = parseInt(values[4]);
+						bounds.X      = parseInt(values[1]);
+						bounds.Y      = parseInt(values[2]);
+						bounds.Width  = parseInt(values[3]);
+						bounds.Height = parseInt(values[4]);
 						
 						SkinElement e;
 						if (values.Length == 5)
-							e = new SkinElement(values[0], r2);
+							e = new SkinElement(values[0], bounds);
 						else if (values.Length == 7)
-							e = new SkinElement(values[0], values[5], code, r2);
+							e = new SkinElement(values[0], values[5], code, bounds);
 						else 
 						{
 							if (code == 0)
-								e = new SkinElement(values[0], values[5], r2);
+								e = new SkinElement(values[0], values[5], bounds);
 							else
-								e = new SkinElement(values[0], null, code, r2);
+								e = new SkinElement(values[0], null, code, bounds);
 						}
 						
 						skin.AddElement(e);
