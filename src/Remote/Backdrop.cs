@@ -12,7 +12,7 @@ namespace Remote
 	public class Backdrop : System.Windows.Forms.Form
 	{
         public delegate void SetScreenDelegate(RemoteForm screen);
-        private const string INI_KEY = "presentation";
+        private const string INI_SECTION = "presentation";
         private const int DEF_SCALE = 100;
 
         RemoteForm screen;
@@ -232,16 +232,16 @@ namespace Remote
         private void updatePen()
         {
             if (screen == null) return;
-            DashCap drawingDashStyle = DashCap.Flat;
+            DashCap drawingDashCap = DashCap.Flat;
             if (this.pShape == LineCap.Round)
-                drawingDashStyle = DashCap.Round;
+                drawingDashCap = DashCap.Round;
             else if (this.pShape == LineCap.Square)
-                drawingDashStyle = DashCap.Flat;
+                drawingDashCap = DashCap.Flat;
             else if (this.pShape == LineCap.Triangle)
-                drawingDashStyle = DashCap.Triangle;
+                drawingDashCap = DashCap.Triangle;
             Pen pen = new Pen(fgc);
             pen.Color = this.fgc;
-            pen.SetLineCap(this.pShape, this.pShape, drawingDashStyle);
+            pen.SetLineCap(this.pShape, this.pShape, drawingDashCap);
             pen.Width = this.pSize;            
             screen.DrawPen = pen;
             this.fgcDialog.Color = this.fgc;
@@ -950,27 +950,27 @@ namespace Remote
             if (show)
             {
                 Rectangle bounds = Screen.PrimaryScreen.Bounds;
-                Rectangle shared = screen.Bounds;
+                Rectangle screenBounds = screen.Bounds;
                 Size size = toolbar.Size;
-                if (shared.X >= 0 &&
-                    shared.Y - size.Height >= 0)
-                    toolbar.Location = new Point(shared.X,
-                        shared.Y - size.Height);
-                else if (shared.Y >= 0 &&
-                    shared.X - size.Width >= 0)
-                    toolbar.Location = new Point(shared.X - size.Width,
-                        shared.Y);
-                else if (shared.Y >= 0 &&
-                    shared.Right + size.Width <= bounds.Right)
-                    toolbar.Location = new Point(shared.Right,
-                        shared.Y);
-                else if (shared.X >= 0 &&
-                    shared.Bottom + size.Height <= bounds.Bottom)
-                    toolbar.Location = new Point(shared.X,
-                        shared.Bottom);
+                if (screenBounds.X >= 0 &&
+                    screenBounds.Y - size.Height >= 0)
+                    toolbar.Location = new Point(screenBounds.X,
+                        screenBounds.Y - size.Height);
+                else if (screenBounds.Y >= 0 &&
+                    screenBounds.X - size.Width >= 0)
+                    toolbar.Location = new Point(screenBounds.X - size.Width,
+                        screenBounds.Y);
+                else if (screenBounds.Y >= 0 &&
+                    screenBounds.Right + size.Width <= bounds.Right)
+                    toolbar.Location = new Point(screenBounds.Right,
+                        screenBounds.Y);
+                else if (screenBounds.X >= 0 &&
+                    screenBounds.Bottom + size.Height <= bounds.Bottom)
+                    toolbar.Location = new Point(screenBounds.X,
+                        screenBounds.Bottom);
                 else
-                    toolbar.Location = new Point(shared.X + (shared.Width - size.Width) / 2,
-                        shared.Y + (shared.Height - size.Height) / 2);
+                    toolbar.Location = new Point(screenBounds.X + (screenBounds.Width - size.Width) / 2,
+                        screenBounds.Y + (screenBounds.Height - size.Height) / 2);
                 toolbar.Show();
             }
             else
@@ -981,22 +981,22 @@ namespace Remote
         {
             string line;
 			IniFile ini = new IniFile("HandShare.ini");
-            line = ini.ReadValue(INI_KEY, "toolbar", "false");
+            line = ini.ReadValue(INI_SECTION, "toolbar", "false");
             showToolbarItem.Checked = bool.TrueString.Equals(line);
-            line = ini.ReadValue(INI_KEY, "border", borderMode.ToString());
+            line = ini.ReadValue(INI_SECTION, "border", borderMode.ToString());
             changeBorderMode((BorderMode) Enum.Parse(typeof(BorderMode),
                 line,true));
-            line = ini.ReadValue(INI_KEY, "scale", scale.ToString());
+            line = ini.ReadValue(INI_SECTION, "scale", scale.ToString());
             scale = int.Parse(line);
             foreach (MenuItem item in scaleItem.MenuItems)
                 item.Checked = item.Text.StartsWith(line);            
-            line = ini.ReadValue(INI_KEY, "fgc", Color.Black.ToArgb().ToString());
+            line = ini.ReadValue(INI_SECTION, "fgc", Color.Black.ToArgb().ToString());
             fgc = Color.FromArgb(int.Parse(line));
-            line = ini.ReadValue(INI_KEY, "pshape", LineCap.Round.ToString());
+            line = ini.ReadValue(INI_SECTION, "pshape", LineCap.Round.ToString());
             pShape = (LineCap) Enum.Parse(typeof(LineCap), line, true);
-            line = ini.ReadValue(INI_KEY, "psize", "2");
+            line = ini.ReadValue(INI_SECTION, "psize", "2");
             pSize = int.Parse(line);
-            line = ini.ReadValue(INI_KEY, "pcustom", "");
+            line = ini.ReadValue(INI_SECTION, "pcustom", "");
             if (line.Length > 0)
             {
                 string[] values = line.TrimEnd(';').Split(new char[] {';'});
@@ -1009,9 +1009,9 @@ namespace Remote
                 fgcDialog.CustomColors = temp;
             }
             updatePen();
-            line = ini.ReadValue(INI_KEY, "bgc", Color.Black.ToArgb().ToString());
+            line = ini.ReadValue(INI_SECTION, "bgc", Color.Black.ToArgb().ToString());
             bgc = Color.FromArgb(int.Parse(line));
-            line = ini.ReadValue(INI_KEY, "bgcustom", "");
+            line = ini.ReadValue(INI_SECTION, "bgcustom", "");
             if (line.Length > 0)
             {
                 string[] values = line.TrimEnd(';').Split(new char[] {';'});
@@ -1023,8 +1023,8 @@ namespace Remote
                 }
                 bgcDialog.CustomColors = temp;
             }            
-            imagePath = ini.ReadValue(INI_KEY, "image", "");
-            line = ini.ReadValue(INI_KEY, "layout", ImageLayout.Standard.ToString());
+            imagePath = ini.ReadValue(INI_SECTION, "image", "");
+            line = ini.ReadValue(INI_SECTION, "layout", ImageLayout.Standard.ToString());
             try
             {
                 layout = (ImageLayout) Enum.Parse(typeof(ImageLayout), line);
@@ -1033,8 +1033,8 @@ namespace Remote
             {
                 layout = ImageLayout.Standard;
             }
-            url = ini.ReadValue(INI_KEY, "url", "");
-            line = ini.ReadValue(INI_KEY, "state", BackgroundState.Color.ToString());
+            url = ini.ReadValue(INI_SECTION, "url", "");
+            line = ini.ReadValue(INI_SECTION, "state", BackgroundState.Color.ToString());
             try
             {
                 updateBackground(
@@ -1052,33 +1052,33 @@ namespace Remote
         public void saveSettings()
         {
 			IniFile ini = new IniFile("HandShare.ini");
-            ini.WriteValue(INI_KEY, "toolbar", showToolbarItem.Checked.ToString());
-            ini.WriteValue(INI_KEY, "border", borderMode.ToString());
-            ini.WriteValue(INI_KEY, "scale", scale.ToString());            
-            ini.WriteValue(INI_KEY, "fgc", fgc.ToArgb().ToString());            
-            ini.WriteValue(INI_KEY, "pshape", pShape.ToString());            
-            ini.WriteValue(INI_KEY, "psize", pSize.ToString());            
+            ini.WriteValue(INI_SECTION, "toolbar", showToolbarItem.Checked.ToString());
+            ini.WriteValue(INI_SECTION, "border", borderMode.ToString());
+            ini.WriteValue(INI_SECTION, "scale", scale.ToString());            
+            ini.WriteValue(INI_SECTION, "fgc", fgc.ToArgb().ToString());            
+            ini.WriteValue(INI_SECTION, "pshape", pShape.ToString());            
+            ini.WriteValue(INI_SECTION, "psize", pSize.ToString());            
             int[] custom = fgcDialog.CustomColors;
             string line = "";
             for (int i = 0; i < custom.Length; i++)
                 line += custom[i] + ";";
             if (line.Length > 0)
-                ini.WriteValue(INI_KEY, "pcustom", line);
-            ini.WriteValue(INI_KEY, "state", state.ToString());
-            ini.WriteValue(INI_KEY, "bgc", bgc.ToArgb().ToString());
+                ini.WriteValue(INI_SECTION, "pcustom", line);
+            ini.WriteValue(INI_SECTION, "state", state.ToString());
+            ini.WriteValue(INI_SECTION, "bgc", bgc.ToArgb().ToString());
             custom = bgcDialog.CustomColors;
             line = "";
             for (int i = 0; i < custom.Length; i++)
                 line += custom[i] + ";";
             if (line.Length > 0)
-                ini.WriteValue(INI_KEY, "bgcustom", line);
+                ini.WriteValue(INI_SECTION, "bgcustom", line);
             if (imagePath != null &&
                     imagePath.Length > 0)
-                ini.WriteValue(INI_KEY, "image", imagePath);
-            ini.WriteValue(INI_KEY, "layout", layout.ToString());
+                ini.WriteValue(INI_SECTION, "image", imagePath);
+            ini.WriteValue(INI_SECTION, "layout", layout.ToString());
             if (url != null &&
                 url.Length > 0)
-                ini.WriteValue(INI_KEY, "url", url);
+                ini.WriteValue(INI_SECTION, "url", url);
         }
     }
 }

@@ -196,7 +196,7 @@ namespace SkinManager
 			try
 			{
 				if(!skinManager.IsDisposed)
-					skinManager.Invoke(new SkinManager._DownloadUpdate(skinManager.DownloadUpdate),
+					skinManager.Invoke(new DownloadUpdateHandler(skinManager.DownloadUpdate),
 						new object[] { this });
 			}
 			catch(Exception ex)
@@ -276,7 +276,7 @@ namespace SkinManager
 					}
 
 					if(size>=0)	// the progress is shown once the size is known
-						skinManager.Invoke(new SkinManager._DownloadUpdate(skinManager.DownloadUpdate),
+						skinManager.Invoke(new DownloadUpdateHandler(skinManager.DownloadUpdate),
 							new object[] { this });
 				}
 

@@ -99,13 +99,6 @@ namespace SkinManager
 		}
 
 
-		///
-		/// This delegate fires a download off its own thread
-		/// and puts it back on to the Form's thread when it completes
-		///
-
-		public delegate void _DownloadUpdate(Download dl);
-
 		public delegate void _EmptyDelegate();
 
 		public delegate bool _BoolDelegate();
@@ -163,10 +156,8 @@ namespace SkinManager
 						} catch (Exception) {}
 					}
 				
-					int index = 0;
-					
-					download = (Download)dlQueue[index];
-					dlQueue.RemoveAt(index);
+					download = (Download)dlQueue[0];
+					dlQueue.RemoveAt(0);
 				}
 
 				try {
