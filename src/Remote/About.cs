@@ -16,7 +16,7 @@ namespace Remote
 		public About(bool splash)
 		{
 			InitializeComponent();
-			Icon = new Icon("Form.ico");
+			Icon = new Icon(RemoteMain.APPICON);
 			Text = "About " + RemoteMain.APPNAME;
 			logoBox.Image = RemoteMain.RESELLER_LOGO;
 			infoLabel.Text = RemoteMain.APPNAME + "\nVersion " + Application.ProductVersion +

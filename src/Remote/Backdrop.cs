@@ -980,7 +980,7 @@ namespace Remote
         public void loadSettings()
         {
             string line;
-			IniFile ini = new IniFile("HandShare.ini");
+			IniFile ini = new IniFile(RemoteMain.INI_PATH);
             line = ini.ReadValue(INI_SECTION, "toolbar", "false");
             showToolbarItem.Checked = bool.TrueString.Equals(line);
             line = ini.ReadValue(INI_SECTION, "border", borderMode.ToString());
@@ -1051,7 +1051,7 @@ namespace Remote
 
         public void saveSettings()
         {
-			IniFile ini = new IniFile("HandShare.ini");
+			IniFile ini = new IniFile(RemoteMain.INI_PATH);
             ini.WriteValue(INI_SECTION, "toolbar", showToolbarItem.Checked.ToString());
             ini.WriteValue(INI_SECTION, "border", borderMode.ToString());
             ini.WriteValue(INI_SECTION, "scale", scale.ToString());            

@@ -67,7 +67,7 @@ namespace Remote
 		public DBDetail(DBSListItem dbi,RemoteForm form,DBSList parent)
 		{
 			InitializeComponent();
-			Icon = new System.Drawing.Icon("Form.ico");
+			Icon = new System.Drawing.Icon(RemoteMain.APPICON);
 			this.form = form;
 			this.parent = parent;
 			this.dbi = dbi;

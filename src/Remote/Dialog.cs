@@ -24,7 +24,7 @@ namespace Remote
 			//
 			InitializeComponent();
 			SuspendLayout();
-			Icon=new Icon("Form.ico");
+			Icon=new Icon(RemoteMain.APPICON);
 			Text=title;
 			messageLabel.Text=message;
 			if(!okCancel)

@@ -29,7 +29,7 @@ namespace Remote
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
-			Icon=new System.Drawing.Icon("Form.ico");
+			Icon=new System.Drawing.Icon(RemoteMain.APPICON);
 
 			this.backdrop=backdrop;
 			shapeMenu=new ContextMenu(penShapeItems);

@@ -60,7 +60,7 @@ namespace Remote
 		{
 			this.network = network;
 			InitializeComponent();
-			this.Icon = new System.Drawing.Icon("Form.ico");
+			this.Icon = new System.Drawing.Icon(RemoteMain.APPICON);
 			this.transferGrid.MouseUp += new MouseEventHandler(transferGrid_MouseUp);
 			this.transferGrid.CurrentCellChanged += new EventHandler(transferGrid_CurrentCellChanged);
 			this.stop = false;
@@ -201,7 +201,7 @@ namespace Remote
 			if (this.Visible)
 			{
 				System.Console.WriteLine(msg);
-				MessageBox.Show((IWin32Window)this, msg, "Transfer Error");
+				MessageBox.Show(this, msg, "Transfer Error");
 			}
 			else
 			{
@@ -256,7 +256,7 @@ namespace Remote
 			}
 			else
 			{
-				MessageBox.Show((IWin32Window)this, "File transfers aborted: device disconnected");
+				MessageBox.Show(this, "File transfers aborted: device disconnected");
 			}
 		}
 		public void receiveFileExists(byte[] lid)
@@ -272,7 +272,7 @@ namespace Remote
 			}
 			if(fileExists)
 			{
-				DialogResult result = MessageBox.Show((IWin32Window)this, "The file '" + this.curName + "' already exists on your device.\nDo you want to overwrite it?", "Overwrite File?", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+				DialogResult result = MessageBox.Show(this, "The file '" + this.curName + "' already exists on your device.\nDo you want to overwrite it?", "Overwrite File?", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 				switch (result)
 				{
 					case DialogResult.Yes:
@@ -452,7 +452,7 @@ namespace Remote
 
 				// end of record list != app info/sort info
 				uint recEnd;
-				uint recCount = (uint)db.recordList.numRecords;
+				uint recCount = db.recordList.numRecords;
 				if (db.appInfoID != 0 || db.sortInfoID != 0)
 				{
 					recEnd = (db.appInfoID != 0) ? db.appInfoID : db.sortInfoID;

@@ -17,7 +17,7 @@ namespace Remote
 		public MessageForm()
 		{
 			InitializeComponent();
-			Icon = new Icon("Form.ico");
+			Icon = new Icon(RemoteMain.APPICON);
 			messageBox.MaxLength = RemoteMain.MAX_MESSAGE_LENGTH;
 		}
 

@@ -32,7 +32,7 @@ namespace Remote
 		public Options()
 		{
 			InitializeComponent();
-            Icon = new Icon("Form.ico");
+            Icon = new Icon(RemoteMain.APPICON);
 
             txtPort.Text = net.port.ToString();
             txtCom.Text = net.comPortName;
@@ -240,7 +240,7 @@ namespace Remote
                     if (net.port != p)
                     {
                         changed = true;
-                        INI.IniFile.WriteValue("HandShare.ini", "network",
+                        INI.IniFile.WriteValue(RemoteMain.INI_PATH, "network",
                                                 "port", txtPort.Text);
                     }
                 }
@@ -260,7 +260,7 @@ namespace Remote
                     if (!txtCom.Text.Equals(net.comPortName))
                     {
                         changed = true;
-                        INI.IniFile.WriteValue("HandShare.ini", "network",
+                        INI.IniFile.WriteValue(RemoteMain.INI_PATH, "network",
                                                 "comPort", txtCom.Text);
                     }
                 }
@@ -278,7 +278,7 @@ namespace Remote
             if (m != net.mode)
             {
                 changed = true;
-                INI.IniFile.WriteValue("HandShare.ini", "network", "mode", ((int)m).ToString());
+                INI.IniFile.WriteValue(RemoteMain.INI_PATH, "network", "mode", ((int)m).ToString());
             }
 
 			DialogResult = DialogResult.OK;

@@ -62,7 +62,7 @@ namespace Remote
 
             InitializeComponent();
 
-			Icon = new Icon("Form.ico");
+			Icon = new Icon(RemoteMain.APPICON);
             Text = "DalveVan HandShare - Handheld Screen";
             Controls.Add(screen);
 		}

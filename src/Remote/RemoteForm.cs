@@ -255,7 +255,7 @@ namespace Remote
 			//
 			this.InitializeComponent();
 
-			this.Icon = new Icon("Form.ico");
+			this.Icon = new Icon(RemoteMain.APPICON);
 			
 			// Double buffer painting
 			SetStyle(ControlStyles.DoubleBuffer, true);
@@ -343,7 +343,7 @@ namespace Remote
 			}
 			else
 			{
-				string val = IniFile.ReadValue("HandShare.ini", "presentation", DRAW_FORCE_KEY, null);
+				string val = IniFile.ReadValue(RemoteMain.INI_PATH, "presentation", DRAW_FORCE_KEY, null);
 				drawingVisibleWarning = val == null || val.Length == 0;
 				drawingVisibleForce = bool.TrueString.Equals(val);
 				Show();
@@ -499,7 +499,7 @@ namespace Remote
 
 			try
 			{
-				logo = new Bitmap("Logo.bmp");
+				logo = new Bitmap(RemoteMain.APPLOGO);
 
 				Size scrSize = screen.Size;
 				int newX = logo.Width;
@@ -1474,7 +1474,7 @@ namespace Remote
 							if (!rem.WarningActive) {
 								drawingVisibleWarning = false;
 								drawingVisibleForce = (res == DialogResult.Yes);
-								IniFile.WriteValue("HandShare.ini", "presentation", DRAW_FORCE_KEY, drawingVisibleForce.ToString());
+								IniFile.WriteValue(RemoteMain.INI_PATH, "presentation", DRAW_FORCE_KEY, drawingVisibleForce.ToString());
 							}
 						}
 					}

@@ -15,7 +15,7 @@ namespace Remote
 		public ShortcutsDialog()
 		{
 			InitializeComponent();
-			Icon = new Icon("Form.ico");
+			Icon = new Icon(RemoteMain.APPICON);
 			txt.Text =
 				"Home\tHome key\r\n" +
 				"F1 - F4\tApplication buttons 1 - 4\r\n" +

@@ -406,7 +406,7 @@ namespace Remote
         components = new System.ComponentModel.Container();
       InitializeComponent();
       SuspendLayout();
-      Icon = new System.Drawing.Icon("Form.ico");
+      Icon = new System.Drawing.Icon(RemoteMain.APPICON);
       SetStyle(ControlStyles.DoubleBuffer, true);
       toolTip = new ToolTip(components);
       toolTip.AutoPopDelay = 5000;

@@ -48,7 +48,7 @@ namespace Remote
 		{
 			InitializeComponent();
 			this.Text = "DalveVan HandShare - Statistics";
-			this.Icon = new Icon("Form.ico");
+			this.Icon = new Icon(RemoteMain.APPICON);
 		}
 		
 		public void updateStats(int w, int h, byte bitDepth, UInt32 origSize, UInt32 recSize)

@@ -21,7 +21,7 @@ namespace Remote
 			//
 			components=null;
 			InitializeComponent();
-			Icon=new System.Drawing.Icon("Form.ico");
+			Icon=new System.Drawing.Icon(RemoteMain.APPICON);
 			Show();
 		}
 		System.ComponentModel.Container components;

@@ -25,7 +25,7 @@ namespace Remote
 			//
 			components=null;
 			InitializeComponent();
-			Icon=new System.Drawing.Icon("Form.ico");
+			Icon=new System.Drawing.Icon(RemoteMain.APPICON);
 
 			this.form=form;
 			Show();

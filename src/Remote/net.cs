@@ -1152,7 +1152,7 @@ namespace Remote
 			}
 		}
 		private void workLoop() {
-			INI.IniFile w = new INI.IniFile("HandShare.ini");
+			INI.IniFile w = new INI.IniFile(RemoteMain.INI_PATH);
 			string s=null;
 			bool tryHalfSecUSB=true;
 			while (!abort) {  // recovery loop
